@@ -41,7 +41,7 @@ namespace Installer
         /// </summary>
         /// <param name="reason"></param>
         /// <param name="attachedXElement"></param>
-        protected void SetReturnElementSuccessful(string reason, XElement attachedXElement)
+        protected void SetReturnElementSuccessful(string reason, XElement attachedXElement = null)
         {
             SetReturnResult(RequestResultState.Successful, reason, attachedXElement);
         }
@@ -51,7 +51,7 @@ namespace Installer
         /// </summary>
         /// <param name="reason"></param>
         /// <param name="attachedXElement"></param>
-        protected void SetReturnElementFail(string reason, XElement attachedXElement)
+        protected void SetReturnElementFail(string reason, XElement attachedXElement = null)
         {
             var elementString = attachedXElement != null ? attachedXElement.ToString() : string.Empty;
             GlobalLog.LogError("Request.SetReturnElementFail: {0}  attachedXElement: {1}", reason, elementString);
@@ -67,7 +67,7 @@ namespace Installer
         protected void SetReturnElementWarn(string reason, XElement attachedXElement)
         {
             var elementString = attachedXElement != null ? attachedXElement.ToString() : string.Empty;
-            GlobalLog.Log(GlobalLog.LogLevel.Warn, "Request.SetReturnElementWarn: {0}  attachedXElement: {1}", reason,
+            GlobalLog.Log(GlobalLog.LogLevel.Warning, "Request.SetReturnElementWarn: {0}  attachedXElement: {1}", reason,
                 elementString);
 
             SetReturnResult(RequestResultState.Warning, reason, attachedXElement);
@@ -382,7 +382,7 @@ namespace Installer
             var installGlobal = ClientRequestElement.Element("InstallGlobal");
             if (installGlobal == null)
             {
-                GlobalLog.Log(this, GlobalLog.LogLevel.Warn,
+                GlobalLog.Log(this, GlobalLog.LogLevel.Warning,
                     string.Format(
                         "brokerElement doesn't contain InstallGlobal. Cannot find GlobalProperty {0} from brokerElement. Default value {1} is used. Attach brokerElement",
                         propertyName, defaultValue), ClientRequestElement);

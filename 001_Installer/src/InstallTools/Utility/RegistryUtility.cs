@@ -30,6 +30,7 @@ namespace InstallTools.Utility
           return false;
         }
         object displayName = uninstallEntry.GetValue("DisplayName");
+        uninstallEntry.Close();
         if (displayName == null)
           Installer.InstallerUtil.GlobalLog.Log(Installer.InstallerUtil.GlobalLog.LogLevel.Debug, "Product has an entry in the uninstall registry, but does not have a DisplayName - continuing.");
         // True only when the key exists and has a DisplayName value. An entry without one counts

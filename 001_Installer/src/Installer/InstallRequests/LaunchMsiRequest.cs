@@ -961,7 +961,7 @@ namespace Installer.InstallRequests
         private void ResetProgressBarEventHandler(object sender, Installer.Msi.MsiLauncher.ResetProgressBarEventArgs args)
         {
             // A backward-measured bar starts full at totalTicks, and a forward bar starts at 0.
-            int currentProgress = (args.direction == Installer.Msi.MsiLauncher.ResetProgressBarEventArgs.MeasureDirection.forward) ? 0 : args.totalTicks;
+            int currentProgress = (args.direction == Installer.Msi.MsiLauncher.ResetProgressBarEventArgs.Direction.directionForward) ? 0 : args.totalTicks;
             if (args.displayInfo == Installer.Msi.MsiLauncher.ResetProgressBarEventArgs.DisplayInfo.displayPleaseWait)
             {
                 // In "please wait" mode the flag is set, so ProgressReportEventHandler ignores

@@ -1,8 +1,7 @@
-using Microsoft.SqlServer.Setup.Chainer.Workflow;
-using Microsoft.Win32.UnifiedSetup.Installer.Common;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows; 
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -25,7 +24,11 @@ namespace Installer.InstallerUtil
             Error,
             Fatal,
             Msi,
-            Debug
+            Debug,
+            Alert,
+            Critical,
+            Fine,
+            Status
         } ;
         public delegate void LogEventHandler(object sender, XElementArgs args);
         public static event LogEventHandler logEventHandler;
@@ -40,7 +43,8 @@ namespace Installer.InstallerUtil
 
         private static ArrayList arrayTempLogBeforeUI = null;
         public static string tempLogBuffer = String.Empty;
-        public static bool error = false;
+        public static bool Error = false;
+        private static readonly List<string> stringsToMask = new List<string>();
         // This variable will be reset when UI log is unregisted.
         private static Dispatcher disPatcher = null;
 
@@ -143,10 +147,10 @@ namespace Installer.InstallerUtil
         //this is for porting mechine, setup only use GlobalLog
         public static void LegacySetupLog(string msg, bool errorFromCaller)
         {
-            error = errorFromCaller;
+            Error = errorFromCaller;
             // The shared error flag takes the caller's value every time, so a later non-error call
             // clears it.
-            if (true == error)
+            if (true == Error)
             {
                 GlobalLog.Log("LegacySetupLog",GlobalLog.LogLevel.Error, msg, null);
             }
@@ -194,6 +198,58 @@ namespace Installer.InstallerUtil
         {
             XElement LogReport = GetLogXml(senderName, level, msg, attached);
             FireLogEvent(null, LogReport, disPatcher);
+        }
+
+        public static void Log(LogLevel level, string msg)
+        {
+            Log(level, msg, (XElement)null);
+        }
+
+        // The first argument stands apart so that Log(level, msg, null) keeps binding to the
+        // XElement overload.
+        public static void Log(LogLevel level, string format, object arg0, params object[] args)
+        {
+            Log(level, string.Format(format, new[] { arg0 }.Concat(args).ToArray()), (XElement)null);
+        }
+
+        public static void Log(LogLevel level, Exception e, string format, params object[] args)
+        {
+            Log(level, FormatMessage(format, args) + Environment.NewLine + e, (XElement)null);
+        }
+
+        public static void LogError(string format, params object[] args)
+        {
+            Log(LogLevel.Error, FormatMessage(format, args), (XElement)null);
+        }
+
+        public static void LogError(Exception e, string format, params object[] args)
+        {
+            Log(LogLevel.Error, e, format, args);
+        }
+
+        public static void LogInfo(string msg)
+        {
+            Log(LogLevel.Info, msg);
+        }
+
+        public static void Log(Object caller, LogLevel level, string msg)
+        {
+            Log(caller, level, msg, (XElement)null);
+        }
+
+        // Text without arguments is not formatted, so braces in it are kept as they are.
+        private static string FormatMessage(string format, object[] args)
+        {
+            return args == null || args.Length == 0 ? format : string.Format(format, args);
+        }
+
+        /// <summary>
+        /// The value is masked wherever it appears in the entries written to the log file.
+        /// </summary>
+        public static void AddStringToMask(string value)
+        {
+            if (!string.IsNullOrEmpty(value) && !stringsToMask.Contains(value))
+                stringsToMask.Add(value);
         }
 
         //A overload using @this to identify class that this method was call from
@@ -339,6 +395,17 @@ namespace Installer.InstallerUtil
             }
         }
 
+        private static void MaskRegisteredStrings(XElement msg)
+        {
+            foreach (string value in stringsToMask)
+            {
+                foreach (XAttribute attrib in msg.DescendantsAndSelf().Attributes())
+                    attrib.Value = attrib.Value.Replace(value, "*****");
+                foreach (XText text in msg.DescendantNodes().OfType<XText>())
+                    text.Value = text.Value.Replace(value, "*****");
+            }
+        }
+
         private static List<XElement> GetListOfChildElements(XElement inElement)
         {
             List<XElement> outList = new List<XElement>();
@@ -428,7 +495,17 @@ namespace Installer.InstallerUtil
             // xInstLogStripped gets the masked one and is written to disk.
             XElement strippedMsg = new XElement(xLog);
             StripSensitiveContent(strippedMsg);
+            MaskRegisteredStrings(strippedMsg);
             xInstLogStripped.Add(strippedMsg);
+
+            LogEventHandler handler = logEventHandler;
+            if (handler != null)
+            {
+                if (needDispatch != null)
+                    needDispatch.Invoke(handler, sender, new XElementArgs(xLog));
+                else
+                    handler(sender, new XElementArgs(xLog));
+            }
 
             XmlWriter writer = null;
 

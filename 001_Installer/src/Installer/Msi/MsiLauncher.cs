@@ -290,7 +290,7 @@ namespace Installer.Msi{
                 }
                 if (msiInstallUiHandler == null)
                 {
-                    GlobalLog.Log(this, GlobalLog.LogLevel.ERROR, "msiInstallUiHandler null in DoInstallThread");
+                    GlobalLog.Log(this, GlobalLog.LogLevel.Error, "msiInstallUiHandler null in DoInstallThread");
                     return;
                 }
                 // An empty parameter string is only logged, and the install goes ahead.
@@ -313,7 +313,7 @@ namespace Installer.Msi{
                 }
                 if (args.err == MsiError.SucessRebootRequired)
                 {
-                    GlobalLog.Log(GlobalLog.LogLevel.STATUS, "{0} was successfully installed, but one or more files could not be replaced and a reboot may be required.", new object[] { msiFileName });
+                    GlobalLog.Log(GlobalLog.LogLevel.Status, "{0} was successfully installed, but one or more files could not be replaced and a reboot may be required.", msiFileName);
                 }
 
 
@@ -584,7 +584,7 @@ namespace Installer.Msi{
                                         }
                                         catch (Exception ex)
                                         {
-                                            Installer.InstallerUtil.GlobalLog.Log(this, GlobalLog.LogLevel.ERROR, ex.ToString());
+                                            Installer.InstallerUtil.GlobalLog.Log(this, GlobalLog.LogLevel.Error, ex.ToString());
 
                                             Console.Out.WriteLine("Error: Message has wrong parameter. ResetProgressBar message. Exp=" + ex);
                                         }
@@ -638,7 +638,7 @@ namespace Installer.Msi{
                                             }
                                             catch (Exception ex)
                                             {
-                                                Installer.InstallerUtil.GlobalLog.Log(this, GlobalLog.LogLevel.ERROR, ex.ToString());
+                                                Installer.InstallerUtil.GlobalLog.Log(this, GlobalLog.LogLevel.Error, ex.ToString());
 
                                                 Console.Out.WriteLine("Error: Message has wrong parameter. Progress actioninfo message. Exp is " + ex);
                                             }
@@ -683,7 +683,7 @@ namespace Installer.Msi{
                                             }
                                             catch (Exception ex)
                                             {
-                                                Installer.InstallerUtil.GlobalLog.Log(this, GlobalLog.LogLevel.ERROR, ex.ToString());
+                                                Installer.InstallerUtil.GlobalLog.Log(this, GlobalLog.LogLevel.Error, ex.ToString());
 
                                                 Console.Out.WriteLine("Error: Message has wrong parameter. progress message. Exp is " + ex);
                                             }
@@ -742,7 +742,7 @@ namespace Installer.Msi{
             catch (Exception ex)
             {
                 // Any exception from a handler or from parsing is logged and answered with 0.
-                Installer.InstallerUtil.GlobalLog.Log(this, GlobalLog.LogLevel.ERROR, ex.ToString());
+                Installer.InstallerUtil.GlobalLog.Log(this, GlobalLog.LogLevel.Error, ex.ToString());
 
                 UnhandledMessageReceived(this, new EventMessageArgs(String.Format("Exception!!!!!,  {0}", ex.ToString())));
 
