@@ -501,10 +501,12 @@ namespace Installer.InstallerUtil
             LogEventHandler handler = logEventHandler;
             if (handler != null)
             {
-                if (needDispatch != null)
-                    needDispatch.Invoke(handler, sender, new XElementArgs(xLog));
+                // An entry logged on another thread reaches the handler on the dispatcher's thread.
+                Action raise = () => handler(sender, new XElementArgs(xLog));
+                if (needDispatch == null || needDispatch.CheckAccess())
+                    raise();
                 else
-                    handler(sender, new XElementArgs(xLog));
+                    needDispatch.BeginInvoke(DispatcherPriority.Normal, raise);
             }
 
             XmlWriter writer = null;
