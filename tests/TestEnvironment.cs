@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Installer.Tests
 {
     /// <summary>
