@@ -1,4 +1,7 @@
+using System.Resources;
 using System.Xml.Linq;
+using Installer.InstallerUtil;
+using Installer.InstallTools;
 using InstallTools.Utility;
 using Xunit;
 
@@ -24,6 +27,35 @@ namespace Installer.Tests
         public void EscapesAreHalvedAndEscapedDelimiterIsKept()
         {
             Assert.Equal("a`b @product/@ `Suite", Lookup().ResolveVariable("a``b `@product/@ ``@product/@"));
+        }
+
+        [Fact]
+        public void ResourceNamesResolveToTheirTextAndUnknownNamesStay()
+        {
+            var resources = new ResourceManager("Installer.InstallTools.CommonStrings", typeof(CommonClass).Assembly);
+            Assert.Equal("Step: Success. #Missing", new ResourceStringInterpolator(resources).Interpolate("Step: #Success/#. #Missing/#"));
+        }
+
+        [Fact]
+        public void LocalizedStringOrMarkedId()
+        {
+            Assert.Equal("Success", LocalizationString.GetGeneralString("Success"));
+            Assert.Equal("Unable to restore the database Plant.", LocalizationString.GetGeneralString("Unabletorestoredatabase", "Plant"));
+            Assert.Equal("##NoSuchString##", LocalizationString.GetGeneralString("NoSuchString"));
+        }
+
+        [Fact]
+        public void PresetRequestListFromWrapperOrLoneElement()
+        {
+            XElement settings = new XElement("Param", new XAttribute("Mode", "Silent"));
+            XElement list = BrokerRequestFactory.ReadPresetRequestList(settings, new XElement("Page",
+                new XElement("BrokerRequests", new XElement("BrokerRequest", new XAttribute("Name", "A"), new XAttribute("FileName", "a.xml")),
+                    new XElement("BrokerRequest", new XAttribute("Name", "B")))));
+            Assert.Equal("<BrokerRequests><BrokerRequest Name=\"A\" FileName=\"a.xml\"><Param Mode=\"Silent\" /></BrokerRequest>" +
+                         "<BrokerRequest Name=\"B\"><Param Mode=\"Silent\" /></BrokerRequest></BrokerRequests>", list.ToString(SaveOptions.DisableFormatting));
+
+            Assert.Equal("C", Assert.Single(BrokerRequestFactory.GetBrokerRequestList(new XElement("Page", new XElement("BrokerRequest", new XAttribute("Name", "C"))))).RequestName);
+            Assert.Null(BrokerRequestFactory.GetBrokerRequestList(new XElement("Page")));
         }
     }
 }

@@ -52,8 +52,8 @@ namespace Installer.InstallRequests
 
             // Attribute(...) returns null when the attribute is absent, so a missing one throws
             // here rather than reporting a failure.
-            var virutalDir = ClientRequestElement.Attribute("globalEnteredRSVDir").Value;
-            var server = ClientRequestElement.Attribute("globalRSMachineName").Value;
+            var virutalDir = ClientRequestElement.Element("InstallGlobal").Attribute("globalEnteredRSVDir").Value;
+            var server = ClientRequestElement.Element("InstallGlobal").Attribute("globalRSMachineName").Value;
             // An empty entry fails without sending any request.
             if (virutalDir != string.Empty)
             {
