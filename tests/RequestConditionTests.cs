@@ -24,7 +24,9 @@ namespace Installer.Tests
             VariableStore.Instance["sqlFound"] = "yes";
 
             Assert.True(Create(client, new XElement("ConditionTrue", new XElement("globalEdition", "demo|FULL"), new XElement("globalArch", "ARM|x86"), new XElement("sqlFound", "yes"))).IsApplicable);
-            Assert.False(Create(client, new XElement("ConditionTrue", new XElement("globalEdition", "Full"), new XElement("sqlFound", "no"))).IsApplicable);
+            Request notApplicable = Create(client, new XElement("ConditionTrue", new XElement("globalEdition", "Full"), new XElement("sqlFound", "no")));
+            Assert.False(notApplicable.IsApplicable);
+            Assert.Equal("In VariableStore, the property sqlFound is not found inno", notApplicable.ReasonForNotApplicable);
             Assert.False(Create(client, new XElement("ConditionTrue", new XElement("globalEdition", "Full")), new XElement("ConditionFalse", new XElement("sqlFound", "yes"))).IsApplicable);
             Assert.True(Create(client, new XElement("ConditionFalse", new XElement("globalMissing", "x"))).IsApplicable);
         }

@@ -237,10 +237,10 @@ namespace Installer
 
             RequestElement = xmlRequest;
             ClientRequestElement = clientRequest;
-            // The condition is evaluated while ReasonForNotApplicable is still unset, and the next
-            // line clears it, so any reason written by the condition checks is lost here.
-            IsApplicable = CheckRequestCondition();
+            // The reason is cleared before the condition is evaluated, so it keeps what the
+            // condition checks wrote.
             ReasonForNotApplicable = string.Empty;
+            IsApplicable = CheckRequestCondition();
 
             // Name is read from RequestElement, so a null xmlRequest throws NullReferenceException
             // before this check can run.
