@@ -123,5 +123,21 @@ namespace Installer.Tests
             Assert.Contains("SqlException", unreachable.Reason);
             Assert.Contains("SqlException", File.ReadAllText(Installer.InstallerUtil.GlobalLog.GetLogFileName()));
         }
+
+        [Fact]
+        public void DatabaseBackupFailsWhenTheServerCannotBeReached()
+        {
+            string closed = LocalHttpServer.ClosedHostAndPort().Replace(':', ',');
+            RequestResult result = Broker.Run(
+                Broker.Client(new XAttribute("globalConnectionString", "Data Source=" + closed + ";User ID=sa;Password=pw;Connect Timeout=5;")),
+                new XElement("BackupRestoreDatabaseRequest", new XAttribute("Name", "Backup"), new XAttribute("Library", "Installer"),
+                    new XAttribute("Class", "Installer.InstallRequests.BackupRestoreDatabaseRequest"), new XElement("action", "backup"),
+                    new XElement("sqlTimeout", "30"), new XElement("dbName", "Plant"),
+                    new XElement("destinationPath", Path.Combine(Scratch, "backups", "Plant.bak")))).RequestResult;
+
+            Assert.Equal(RequestResultState.Fail, result.Result);
+            Assert.Equal("Unable to back up the database Plant.", result.Reason);
+            Assert.True(Directory.Exists(Path.Combine(Scratch, "backups")));
+        }
     }
 }
