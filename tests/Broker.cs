@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Xml.Linq;
 using Installer.InstallRequests;
@@ -15,9 +16,10 @@ namespace Installer.Tests
             return new XElement("ClientRequest", new XAttribute("FileName", "Broker.xml"), new XElement("InstallGlobal", globals));
         }
 
-        public static Request Run(XElement client, XElement request)
+        public static Request Run(XElement client, XElement request, Action<Request> beforeRun = null)
         {
             Request created = RequestFactory.Create(client, request, 1);
+            beforeRun?.Invoke(created);
             created.QueryAndWaitChangeEvent += (sender, args) =>
             {
                 XElement query = args.QueryRequest.xQuery;

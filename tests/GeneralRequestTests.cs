@@ -16,7 +16,12 @@ namespace Installer.Tests
 
         private static Request RunMethods(XElement client, params XElement[] methods)
         {
-            return Broker.Run(client, new XElement("Request", new XAttribute("Name", "Methods"), new XElement("Method", methods)));
+            return RunMethods(client, null, methods);
+        }
+
+        private static Request RunMethods(XElement client, System.Action<Request> beforeRun, params XElement[] methods)
+        {
+            return Broker.Run(client, new XElement("Request", new XAttribute("Name", "Methods"), new XElement("Method", methods)), beforeRun);
         }
 
         private static void RegisterProductVersion(string version)
@@ -46,7 +51,9 @@ namespace Installer.Tests
         public void ResultsReachVariableStoreAndTheNextMethod()
         {
             XElement client = Broker.Client(new XAttribute("globalSetupType", "Upgrade"));
-            Request request = RunMethods(client,
+            var progress = new System.Collections.Generic.List<string>();
+            Request request = RunMethods(client, created => created.ProgressChangeEvent += (sender, args) =>
+                    progress.Add(created.CurrentProgressStep + "/" + created.TotalNumberOfProgressSteps),
                 ExtensionMethod("CheckForAllowedSetupTypes", new XAttribute("SetVariable", "setupTypeAllowed"),
                     new XElement("setupTypesAllowed", "Install|Upgrade"), new XElement("currentSetupType", "@globalSetupType/@")),
                 ExtensionMethod("ExtensionSetStringPropertyValue", new XAttribute("SetReturnProperty", "globalHome"),
@@ -58,6 +65,7 @@ namespace Installer.Tests
             string home = System.Environment.GetEnvironmentVariable("HOME") + "/Upgrade";
             Assert.Equal(home, client.Element("InstallGlobal").Attribute("globalHome").Value);
             Assert.Equal(RequestResultState.Successful, request.RequestResult.Result);
+            Assert.Equal(new[] { "0/4", "1/4", "2/4", "3/4", "4/4", "100/4" }, progress);
         }
 
         [Fact]
