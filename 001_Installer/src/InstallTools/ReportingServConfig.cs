@@ -99,7 +99,7 @@ namespace Installer.InstallTools
         public void SimpleRSConfigure(string dbName, string machineName, string sqlServerInstanceName, string instanceName,
             string connectionString, string login, string password, bool force)
         {
-            ManagementObject setting = GetConfigurationSetting(@"\\" + machineName + @"\root\Microsoft\SqlServer\ReportServer\v9\Admin", instanceName);
+            ManagementObject setting = GetConfigurationSetting(AdminScope(machineName, instanceName, true), instanceName);
             ConfigureDatabase(setting, dbName, sqlServerInstanceName, connectionString, login, password, force,
                 "DatabaseName", dbName, "Lcid", CultureInfo.CurrentCulture.LCID);
             InvokeMethod(setting, "SetServiceState", "EnableWindowsService", true, "EnableWebService", true);
@@ -107,20 +107,20 @@ namespace Installer.InstallTools
 
         /// <summary>
         /// Reporting Services 2008: as SimpleRSConfigure, then sets the web service's virtual
-        /// directory and URL, enables the service and backs the encryption key up into backupFolder.
+        /// directory and URL, enables the service under the built-in serviceAccount and backs the
+        /// encryption key up into backupFolder.
         /// </summary>
         public void ConfigureReportServer2008(string serviceAccount, string login, string password, string dbName, string sqlServerInstanceName,
             string machineName, string instanceName, string connectionString, bool force, string encryptionPassword, string backupFolder)
         {
-            ManagementObject setting = GetConfigurationSetting(
-                string.Format(@"\\{0}\root\Microsoft\SqlServer\ReportServer\RS_{1}\v10\Admin", machineName, InstanceId(instanceName)), instanceName);
+            ManagementObject setting = GetConfigurationSetting(AdminScope(machineName, instanceName, false), instanceName);
             int lcid = CultureInfo.CurrentCulture.LCID;
             ConfigureDatabase(setting, dbName, sqlServerInstanceName, connectionString, login, password, force,
                 "DatabaseName", dbName, "Lcid", lcid, "IsSharePointMode", false);
             InvokeMethod(setting, "SetVirtualDirectory", "Application", "ReportServerWebService", "VirtualDirectory", VirtualDirectory(instanceName), "Lcid", lcid);
             InvokeMethod(setting, "ReserveURL", "Application", "ReportServerWebService", "UrlString", "http://+:80", "Lcid", lcid);
             InvokeMethod(setting, "SetServiceState", "EnableWindowsService", true, "EnableWebService", true, "EnableReportManager", true);
-            GlobalLog.Log(this, GlobalLog.LogLevel.Info, "Report server service account: " + serviceAccount);
+            InvokeMethod(setting, "SetWindowsServiceIdentity", "UseBuiltInAccount", true, "Account", serviceAccount, "Password", string.Empty);
 
             ManagementBaseObject backup = InvokeMethod(setting, "BackupEncryptionKey", "Password", encryptionPassword);
             Directory.CreateDirectory(backupFolder);
@@ -134,10 +134,8 @@ namespace Installer.InstallTools
         {
             try
             {
-                string scope = GetRSVersion(instanceName) == ReportServerVersion.v2005.ToString()
-                    ? @"\\" + serverName + @"\root\Microsoft\SqlServer\ReportServer\v9\Admin"
-                    : string.Format(@"\\{0}\root\Microsoft\SqlServer\ReportServer\RS_{1}\v10\Admin", serverName, InstanceId(instanceName));
-                ManagementObject setting = GetConfigurationSetting(scope, instanceName);
+                bool is2005 = GetRSVersion(instanceName) == ReportServerVersion.v2005.ToString();
+                ManagementObject setting = GetConfigurationSetting(AdminScope(serverName, instanceName, is2005), instanceName);
                 return (bool)setting["IsInitialized"] && !string.IsNullOrEmpty(setting["DatabaseName"] as string);
             }
             catch (Exception e)
@@ -216,6 +214,16 @@ namespace Installer.InstallTools
             if (hresult != 0)
                 throw new InvalidOperationException(string.Format("{0} returned HRESULT {1}: {2}", methodName, hresult, result["Error"]));
             return result;
+        }
+
+        /// <summary>
+        /// The WMI namespace of the report server's configuration on that machine.
+        /// </summary>
+        private static string AdminScope(string machineName, string instanceName, bool is2005)
+        {
+            return is2005
+                ? @"\\" + machineName + @"\root\Microsoft\SqlServer\ReportServer\v9\Admin"
+                : string.Format(@"\\{0}\root\Microsoft\SqlServer\ReportServer\RS_{1}\v10\Admin", machineName, InstanceId(instanceName));
         }
 
         private static string InstanceId(string instanceName)
