@@ -24,6 +24,9 @@ namespace Example
                 return 2;
             }
             string brokerFile = Path.GetFullPath(args[0]);
+            // Mono starts a bare "Msiexec.exe" only from the current directory: the stand-in is built
+            // beside this program.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             XElement broker = XElement.Load(brokerFile);
             XElement installGlobal = broker.Element("InstallGlobal");
 

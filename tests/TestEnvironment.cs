@@ -4,8 +4,9 @@ namespace Installer.Tests
 {
     /// <summary>
     /// What the setup program's machine gives the libraries: a registry of the tests' own (Mono
-    /// reads MONO_REGISTRY_PATH on first use), the Msiexec.exe stand-in on PATH, and a scratch
-    /// folder.
+    /// reads MONO_REGISTRY_PATH on first use), the Msiexec.exe stand-in in the current directory
+    /// (the only place where Mono starts a bare "Msiexec.exe" from; it is built into the tests'
+    /// folder), and a scratch folder.
     /// </summary>
     public abstract class TestEnvironment : IDisposable
     {
@@ -14,7 +15,7 @@ namespace Installer.Tests
             string registry = Path.Combine(Path.GetTempPath(), "installer-tests-registry-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(registry);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
-            Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
         }
 
         protected readonly string Scratch = Path.Combine(Path.GetTempPath(), "installer-tests-" + Guid.NewGuid().ToString("N"));
