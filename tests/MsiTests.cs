@@ -101,6 +101,7 @@ namespace Installer.Tests
                 Assert.Equal(product + " Suite", entry.GetValue("DisplayName"));
                 Assert.Equal("7.2.0", entry.GetValue("DisplayVersion"));
                 Assert.Equal(1, entry.GetValue("Completed"));
+                Assert.Matches("^[0-9]+$", (string)entry.GetValue("InstallData"));
             }
             string uninstallFolder = Path.Combine(Scratch, "program", "Uninst_" + product);
             Assert.True(File.Exists(Path.Combine(uninstallFolder, "UninstallLauncher.exe")));
@@ -124,6 +125,10 @@ namespace Installer.Tests
         {
             var started = new List<string>();
             var prompts = new List<string>();
+            // A request that succeeded before keeps no handler on the launcher: the next prompt is raised once.
+            RunAnsweringPrompts(Client("Broken"), new XElement("LaunchMsiRequest", new XAttribute("Name", "Install first"),
+                new XAttribute("Library", "Installer"), new XAttribute("Class", "Installer.InstallRequests.LaunchMsiRequest"),
+                MsiFile(NewGuid(), Package("first.msi", true))), prompts);
             MsiLauncher.MessageReceivedHandler onMessage = (sender, args) => { if (args.content.StartsWith("Starting")) started.Add(args.content); };
             MsiLauncher.MessageReceived += onMessage;
             Request request;
@@ -171,18 +176,23 @@ namespace Installer.Tests
         [Fact]
         public void UninstallRemovesRegisteredProductsAndTheProductEntry()
         {
-            string registered = NewGuid(), unknown = NewGuid(), product = "Product" + NewGuid().Substring(0, 8);
+            string registered = NewGuid(), unknown = NewGuid(), other = NewGuid(), product = "Product" + NewGuid().Substring(0, 8);
             RegisterProduct("{" + registered + "}");
+            RegisterProduct(product + "-legacy");
+            RegisterProduct("{" + other + "}");
             RegisterProduct(product);
 
             Request request = Broker.Run(Broker.Client(new XAttribute("globalAction", "Uninstall"),
-                    new XAttribute("globalWindowsInstallerGuids", registered + ";" + unknown), new XAttribute("globalInstallProductName", product)),
+                    new XAttribute("globalWindowsInstallerGuids", registered + ";" + unknown + ";" + product + "-legacy"),
+                    new XAttribute("globalInstallProductName", product)),
                 new XElement("ConfigureUninstallRequest", new XAttribute("Name", "Uninstall"),
                     new XAttribute("Library", "Installer"), new XAttribute("Class", "Installer.InstallRequests.ConfigureUninstallRequest")));
 
             Assert.Equal(RequestResultState.Successful, request.RequestResult.Result);
             Assert.False(IsRegistered("{" + registered + "}"));
+            Assert.False(IsRegistered(product + "-legacy"));
             Assert.False(IsRegistered(product));
+            Assert.True(IsRegistered("{" + other + "}"));
             using (RegistryKey policies = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\Microsoft\Windows\Installer"))
             {
                 Assert.Null(policies.GetValue("Logging"));

@@ -346,13 +346,11 @@ namespace Installer.InstallRequests
             catch (Exception e)
             {
                 SetReturnElementFail("Exception in DoJob(), Exception is " + e.ToString(), this.RequestElement);
-                // Handlers are detached only on this failure path. A successful run leaves them
-                // attached to the static MsiLauncher events.
-                ClearEventHandler();
                 jobSuccess = false;
             }
             finally
             {
+                ClearEventHandler();
                 // Sets the handle on every exit, including the exception path, so a thread waiting
                 // on it is released. Because the handle is auto-reset, this leaves it signalled
                 // and the next WaitOne on this instance returns at once.
@@ -493,7 +491,7 @@ namespace Installer.InstallRequests
                   //create modify key when it's full version
                   string modifyPath = String.Format(@"""{0}\{1}""", UninstallrDirName + uninstFolder, "Setup.exe");
                     
-                string InstallData = string.Format(@"{0}{1}{2}", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Date);
+                string InstallData = string.Format(@"{0}{1}{2}", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day);
 
                 RegistryKey UninstHandle = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(MainRegKey);
                 if (UninstHandle == null)
