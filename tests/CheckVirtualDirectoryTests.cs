@@ -20,6 +20,9 @@ namespace Installer.Tests
                 Assert.Equal(RequestResultState.Successful, Check(server.HostAndPort, "ReportServer"));
                 Assert.Equal(RequestResultState.Fail, Check(server.HostAndPort, "Reports"));
                 Assert.Equal(RequestResultState.Fail, Check(server.HostAndPort, ""));
+                // Each check lets its connection go: more than the two a server is allowed still succeed.
+                Assert.Equal(RequestResultState.Successful, Check(server.HostAndPort, "ReportServer"));
+                Assert.Equal(RequestResultState.Successful, Check(server.HostAndPort, "ReportServer"));
             }
             Assert.Equal(RequestResultState.Fail, Check(LocalHttpServer.ClosedHostAndPort(), "ReportServer"));
         }

@@ -92,8 +92,7 @@ namespace Installer.InstallRequests
                 {
                     try
                     {
-                        // ReSharper disable once UnusedVariable
-                        var response = req.GetResponse();
+                        req.GetResponse().Close();
                     }
                     catch (WebException ex)
                     {
