@@ -77,12 +77,12 @@ namespace Installer.Tests
         [Fact]
         public void VersionComesFromTheInstanceSetupKey()
         {
-            RegisterInstance(RegistryView.Default, "RS2008", "MSRS10.RS2008", "/", "10.0.1600.22");
+            RegisterInstance(RegistryView.Default, "MSSQLSERVER", "MSRS10_50.MSSQLSERVER", "/", "10.50.1600.1");
             RegisterInstance(RegistryView.Default, "RS2005", "MSRS9.RS2005", "/", "9.00.1399.06");
             RegisterInstance(RegistryView.Default, "RS2016", "MSRS13.RS2016", "/", "13.0.1601.5");
             var config = new ReportingServConfig();
 
-            Assert.Equal("v2008", config.GetRSVersion("RS2008"));
+            Assert.Equal("v2008", config.GetRSVersion(""));
             Assert.Equal("v2005", config.GetRSVersion("RS2005"));
             Assert.Equal(string.Empty, config.GetRSVersion("RS2016"));
             Assert.Equal(string.Empty, config.GetRSVersion("NOSUCH"));

@@ -76,7 +76,7 @@ namespace Installer.InstallTools
         public string GetRSVersion(string instanceName)
         {
             string instanceId;
-            readRegistryValue(Registry.LocalMachine, InstanceNamesKey, instanceName, out instanceId);
+            readRegistryValue(Registry.LocalMachine, InstanceNamesKey, InstanceId(instanceName), out instanceId);
             if (instanceId == null)
                 return string.Empty;
             string version;
