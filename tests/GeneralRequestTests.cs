@@ -37,6 +37,8 @@ namespace Installer.Tests
             XElement check = ExtensionMethod("CheckForAllowedVersions", new XAttribute("UIMessageOnFail", "Version not allowed"),
                 new XElement("versionsAllowed", "5.1|6.0"));
             Assert.Equal(RequestResultState.Successful, RunMethods(Broker.Client(), new XElement(check)).RequestResult.Result);
+            check.Element("versionsAllowed").Value = "5|6";
+            Assert.Equal(RequestResultState.Successful, RunMethods(Broker.Client(), new XElement(check)).RequestResult.Result);
 
             RegisterProductVersion("7.2.1");
             RequestResult failed = RunMethods(Broker.Client(), new XElement(check)).RequestResult;

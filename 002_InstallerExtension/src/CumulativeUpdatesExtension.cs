@@ -13,10 +13,10 @@ namespace Installer.Extension
         {
             string[] versionsList = versionsAllowed.Split('|');
             // Parsing is deferred until Any runs, so a malformed entry throws only if it is
-            // reached before a match. A single number such as "5" also throws, since Version needs
-            // major.minor.
+            // reached before a match. A single number such as "5" reads as "5.0", as the product
+            // version does below.
             IEnumerable<Version> allowedVersions =
-                from v in versionsList select Version.Parse(v);
+                from v in versionsList select Version.Parse(Regex.Replace(v, @"^(\d+)$", "$1.0", RegexOptions.Singleline));
 
             var p = new Interop.PMLProductInfo.ProductInfo();
             string productVersionString = p.ProductVersion;
