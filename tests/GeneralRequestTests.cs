@@ -71,6 +71,17 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void FailedLoadIsTriedAgainNotServedByTheEarlierClass()
+        {
+            var handler = new MethodHandler(Broker.Client());
+            XElement check = ExtensionMethod("CheckForAllowedSetupTypes", new XElement("setupTypesAllowed", "Install"), new XElement("currentSetupType", "Install"));
+            Assert.Equal(true, handler.ExecuteMethod(check));
+            check.SetAttributeValue("Library", "NoSuchLibrary");
+            Assert.Null(handler.ExecuteMethod(check));
+            Assert.Null(handler.ExecuteMethod(check));
+        }
+
+        [Fact]
         public void LoggedErrorFailsThisRequestOnly()
         {
             XElement legacyLog = new XElement("LogError", new XAttribute("Library", "Installer.Tests"),

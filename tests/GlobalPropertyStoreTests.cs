@@ -49,8 +49,9 @@ namespace Installer.Tests
             store.GlobalSetupType = "Install";
             var clone = (GlobalPropertyStore)store.Clone();
             clone.GlobalSetupType = "Upgrade";
+            clone.GlobalSetupType = null;
 
-            Assert.Equal(new[] { "GlobalSetupType=Install", "GlobalSetupType=Upgrade" }, changes);
+            Assert.Equal(new[] { "GlobalSetupType=Install", "GlobalSetupType=Upgrade", "GlobalSetupType=" }, changes);
             Assert.Equal("Install", store.GlobalSetupType);
             Assert.Equal(store.InstanceId, clone.InstanceId);
         }

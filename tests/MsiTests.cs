@@ -101,7 +101,7 @@ namespace Installer.Tests
                 Assert.Equal(product + " Suite", entry.GetValue("DisplayName"));
                 Assert.Equal("7.2.0", entry.GetValue("DisplayVersion"));
                 Assert.Equal(1, entry.GetValue("Completed"));
-                Assert.Matches("^[0-9]+$", (string)entry.GetValue("InstallData"));
+                Assert.Matches("^[0-9]+$", (string)entry.GetValue("InstallDate"));
             }
             string uninstallFolder = Path.Combine(Scratch, "program", "Uninst_" + product);
             Assert.True(File.Exists(Path.Combine(uninstallFolder, "UninstallLauncher.exe")));

@@ -31,22 +31,29 @@ namespace Installer.Tests
                 new XAttribute("Class", "Installer.InstallRequests.ConfigureDundasRSRequest"));
         }
 
-        [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void ChartDllIsInstalledOnceIntoTheLocalReportServer(bool x64)
+        /// <summary>A local report server instance under Scratch and the client request that names it.</summary>
+        private XElement ChartClient(bool x64, out string sqlPath)
         {
             string instance = x64 ? "CHART64" : "CHART32";
-            string sqlPath = Path.Combine(Scratch, "MSRS") + "/";
+            sqlPath = Path.Combine(Scratch, "MSRS") + "/";
             RegisterInstance(x64 ? RegistryView.Registry64 : RegistryView.Default, instance, "MSRS10." + instance, sqlPath, "10.50.1600.1");
             Directory.CreateDirectory(Path.Combine(sqlPath, "ReportServer", "Bin"));
             File.WriteAllText(Path.Combine(sqlPath, "ReportServer", "rsreportserver.config"), "<Configuration><Extensions></Extensions></Configuration>");
             File.WriteAllText(Path.Combine(sqlPath, "ReportServer", "rssrvpolicy.config"), "<PolicyLevel><IMembershipCondition class=\"ZoneMembershipCondition\" version=\"1\" Zone=\"MyComputer\" /></PolicyLevel>");
             Directory.CreateDirectory(Path.Combine(Scratch, "media", "SetupSupport"));
             File.WriteAllText(Path.Combine(Scratch, "media", "SetupSupport", "DundasRSChart.dll"), "chart");
-            XElement client = Broker.Client(new XAttribute("globalReportServer", Environment.MachineName + "\\" + instance),
+            return Broker.Client(new XAttribute("globalReportServer", Environment.MachineName + "\\" + instance),
                 new XAttribute("globalRSMachineName", "localhost"), new XAttribute("globalIsx64", x64 ? "true" : "false"),
                 new XAttribute("globalSRCDIR", Path.Combine(Scratch, "media")));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ChartDllIsInstalledOnceIntoTheLocalReportServer(bool x64)
+        {
+            string sqlPath;
+            XElement client = ChartClient(x64, out sqlPath);
 
             Assert.Equal(RequestResultState.Successful, Broker.Run(client, DundasRequest()).RequestResult.Result);
             Assert.Equal("chart", File.ReadAllText(Path.Combine(sqlPath, "ReportServer", "Bin", "DundasRSChart.dll")));
@@ -61,6 +68,17 @@ namespace Installer.Tests
             Assert.Equal(RequestResultState.Successful, again.Result);
             Assert.Contains("no need to install again", again.Reason);
             Assert.Equal(reportServerConfig, File.ReadAllText(Path.Combine(sqlPath, "ReportServer", "rsreportserver.config")));
+        }
+
+        [Theory]
+        [InlineData("rsreportserver.config")]
+        [InlineData("rssrvpolicy.config")]
+        public void ConfigFileThatCannotBeSavedFailsTheChartInstall(string lockedFile)
+        {
+            string sqlPath;
+            XElement client = ChartClient(false, out sqlPath);
+            using (new FileStream(Path.Combine(sqlPath, "ReportServer", lockedFile), FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Equal(RequestResultState.Fail, Broker.Run(client, DundasRequest()).RequestResult.Result);
         }
 
         [Fact]

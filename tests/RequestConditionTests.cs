@@ -1,5 +1,6 @@
 using System.Xml.Linq;
 using InstallTools;
+using InstallTools.Utility;
 using Xunit;
 
 namespace Installer.Tests
@@ -42,6 +43,7 @@ namespace Installer.Tests
             Assert.True(Create(client, Expression("ConditionTrue", new XElement("or", Property("globalEdition", "Demo"), Property("globalMode", "Upgrade")))).IsApplicable);
             Assert.False(Create(client, Expression("ConditionFalse", new XElement("or", Property("globalEdition", "Demo"), Property("globalMode", "Upgrade")))).IsApplicable);
             Assert.False(Create(client, Expression("ConditionTrue", new XElement("or", Property("globalEdition", "Full"), Property("globalMissing", "x")))).IsApplicable);
+            Assert.False(ExpressionBuilder.IsExpression(new XElement("ConditionTrue")));
         }
     }
 }

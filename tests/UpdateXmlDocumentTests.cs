@@ -38,7 +38,7 @@ namespace Installer.Tests
         {
             string path = Document();
             RequestResult result = Edit(new XElement("document", new XAttribute("path", "@globalConfigFolder/@/app.config"), new XElement("operations",
-                Op("setAttribute", "/config/settings", new XAttribute("name", "mode"), new XAttribute("value", "fast")),
+                Op("setAttribute", "/config/settings[@mode='slow']", new XAttribute("name", "mode"), new XAttribute("value", "fast")),
                 Op("removeAttribute", "/config/settings", new XAttribute("name", "legacy")),
                 Op("insertBefore", "/config/settings/entry", new XElement("entry", "zero")),
                 Op("insertAfter", "/config/settings/entry[2]", new XElement("entry", "two")),
@@ -64,7 +64,8 @@ namespace Installer.Tests
             Assert.Equal(RequestResultState.Fail, failed.Result);
             Assert.Equal("after", XElement.Load(path).Element(App + "settings").Attribute("mode").Value);
 
-            Assert.Equal(RequestResultState.Successful, Edit(Operations(path, Op("remove", "/config/nothing", new XAttribute("throwError", "false")))).Result);
+            Assert.Equal(RequestResultState.Successful, Edit(Operations(path, Op("remove", "/config/nothing", new XAttribute("throwError", "false")),
+                Op("remove", "/config/settings/entry[10]", new XAttribute("throwError", "false")))).Result);
             Assert.Equal(RequestResultState.Fail, Edit(Operations(path, Op("rename", "/config/settings"))).Result);
         }
     }

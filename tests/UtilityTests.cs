@@ -12,10 +12,11 @@ namespace Installer.Tests
     public class UtilityTests : TestEnvironment
     {
         [Fact]
-        public void VersionsCompareAsNumbersWithOneDot()
+        public void VersionsCompareByTheirNumberedParts()
         {
             var compare = new Compare();
             Assert.True(compare.IsValueGreaterAsDoubles("7.2.1", "7.1.9"));
+            Assert.True(compare.IsValueGreaterAsDoubles("1.10.0", "1.9.0"));
             Assert.False(compare.IsValueGreaterAsDoubles("7.1", "7.1"));
             Assert.True(compare.IsValueGreaterOrEqualAsDoubles("7.1", "7.1"));
             Assert.False(compare.IsValueGreaterAsDoubles(" ", "1"));
@@ -38,6 +39,7 @@ namespace Installer.Tests
             Assert.False(compare.IsRegistryKeyValueSet(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\CompareProduct", "Publisher", "7.2.0"));
             Assert.True(compare.CheckForNewerDisplayVersion("CompareProduct", "7.1.5"));
             Assert.False(compare.CheckForNewerDisplayVersion("CompareProduct", "7.3"));
+            Assert.False(compare.CheckForNewerDisplayVersion("CompareProduct", "7.3.0-beta"));
             Assert.False(compare.CheckForNewerDisplayVersion("HalfProduct", "7.3"));
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Resources;
 using System.Xml.Linq;
 using Installer.InstallerUtil;
@@ -21,6 +22,29 @@ namespace Installer.Tests
             var e = Assert.Throws<VariableInterpolationException>(() => Lookup().ResolveVariable("x @missing/@"));
             Assert.Equal("missing", e.VariableName);
             Assert.Equal("@missing/@", e.VariablePlaceholder);
+        }
+
+        private class EditableLookup : XmlVariableLookup
+        {
+            public EditableLookup(XElement broker) : base(broker) { }
+            public IDictionary<string, string> Variables => VariableLookup;
+        }
+
+        [Fact]
+        public void RemovedVariableLeavesTheRequestAndClearIsAnnounced()
+        {
+            XElement broker = new XElement("Broker", new XElement("InstallGlobal", new XAttribute("product", "Suite")));
+            var lookup = new EditableLookup(broker);
+            Assert.True(lookup.Variables.Remove("product"));
+            Assert.False(lookup.Variables.ContainsKey("product"));
+            Assert.Null(broker.Element("InstallGlobal").Attribute("product"));
+
+            var dictionary = new ObservableDictionary<string, string> { { "a", "1" } };
+            var raised = new List<string>();
+            dictionary.CollectionChanged += (sender, args) => raised.Add(args.Action.ToString());
+            dictionary.PropertyChanged += (sender, args) => raised.Add(args.PropertyName);
+            dictionary.Clear();
+            Assert.Equal(new[] { "Reset", "Keys", "Values" }, raised);
         }
 
         [Fact]
@@ -56,6 +80,7 @@ namespace Installer.Tests
 
             Assert.Equal("C", Assert.Single(BrokerRequestFactory.GetBrokerRequestList(new XElement("Page", new XElement("BrokerRequest", new XAttribute("Name", "C"))))).RequestName);
             Assert.Null(BrokerRequestFactory.GetBrokerRequestList(new XElement("Page")));
+            Assert.Empty(BrokerRequestFactory.ReadPresetRequestList(settings, new XElement("Page")).Elements());
         }
     }
 }

@@ -22,7 +22,8 @@ namespace Installer
 
             try
             {
-                foreach (BrokerRequest brokerRequest in GetBrokerRequestList(xmlPageConfig))
+                // A page configuration without requests gives an empty list.
+                foreach (BrokerRequest brokerRequest in GetBrokerRequestList(xmlPageConfig) ?? new List<BrokerRequest>())
                 {
                     XElement xElement = new XElement("BrokerRequest");
                     xElement.Add(new XAttribute("Name", brokerRequest.RequestName));

@@ -1131,14 +1131,22 @@ namespace Installer
                 SetValueWithNullCheck("globalUserName1", GlobalUserName1, returnElement);
                 SetValueWithNullCheck("globalUserName2", GlobalUserName2, returnElement);
                 SetValueWithNullCheck("globalUserName3", GlobalUserName3, returnElement);
-                SetValueWithNullCheck("globalUserPassword1", GlobalUserPassword1, returnElement);
-                SetValueWithNullCheck("globalUserPassword2", GlobalUserPassword2, returnElement);
-                SetValueWithNullCheck("globalUserPassword3", GlobalUserPassword3, returnElement);
+                // The account passwords are written only in the plain export, like the system
+                // database password below.
+                if (!encryptSensitiveData && !suppressSensitiveData)
+                {
+                    SetValueWithNullCheck("globalUserPassword1", GlobalUserPassword1, returnElement);
+                    SetValueWithNullCheck("globalUserPassword2", GlobalUserPassword2, returnElement);
+                    SetValueWithNullCheck("globalUserPassword3", GlobalUserPassword3, returnElement);
+                }
                 SetValueWithNullCheck("globalCompanyName", GlobalCompanyName, returnElement);
                 SetValueWithNullCheck("globalProductKey", GlobalProductKey, returnElement);
                 SetValueWithNullCheck("globalInvalidSetupTypes", GlobalInvalidSetupTypes, returnElement);
                 SetValueWithNullCheck("globalNonInstallSetupTypes", GlobalNonInstallSetupTypes, returnElement);
-                SetValueWithNullCheck("globalAppModsUserPassword", GlobalAppModsUserPassword, returnElement, true);
+                if (!encryptSensitiveData && !suppressSensitiveData)
+                {
+                    SetValueWithNullCheck("globalAppModsUserPassword", GlobalAppModsUserPassword, returnElement, true);
+                }
                 SetValueWithNullCheck("globalPreviousIonVersion", GlobalPreviousIonVersion, returnElement, true);
                 SetValueWithNullCheck("globalPreviousIonVersionOnRestore", GlobalPreviousIonVersionOnRestore, returnElement, true);
                 SetValueWithNullCheck("globalPreviousIonServerName", GlobalPreviousIonServerName, returnElement, true);
@@ -2368,11 +2376,11 @@ namespace Installer
             if (GlobalPropChangedEvent != null)
             {
                 // Listeners receive the property name and the new value as attributes of a single
-                // element. The value is stored in its XML text form.
+                // element. The value is stored in its XML text form, a null value as empty text.
                 XElement eventData = new XElement(
                     "GlobalPropChangedEvent",
                     new XAttribute("PropertyName", propName),
-                    new XAttribute("PropertyValue", newValue)
+                    new XAttribute("PropertyValue", newValue ?? string.Empty)
                     );
 
                 // Invoke Event containing propName/newValue so that listeners are notified about change

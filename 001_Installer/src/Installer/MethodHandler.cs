@@ -74,9 +74,9 @@ namespace Installer
             var libraryName = GetLibraryName(attachedXElement);
             var className = GetClassName(attachedXElement);
             // The assembly, type and instance are cached, and are reloaded only when Library or
-            // Class differs from the previous call; calls to the same class share one instance and
-            // its state.
-            if (_libName != libraryName || _className != className)
+            // Class differs from the previous call, or when the previous load failed; calls to the
+            // same class share one instance and its state.
+            if (_libName != libraryName || _className != className || _currInstance == null)
                 hasLibOrClassChanged = true;
             _libName = libraryName;
             _className = className;
@@ -86,9 +86,8 @@ namespace Installer
             {
                 if (hasLibOrClassChanged)
                 {
-                    // The names are saved before loading, so after a failed load a second call
-                    // with the same names skips PrepareInstance and runs against the earlier or
-                    // null type.
+                    // A failed load leaves no instance, so the next call with the same names
+                    // loads again.
                     if (!PrepareInstance(attachedXElement, xmlVariableLookup))
                         return null;
                 }
@@ -153,6 +152,7 @@ namespace Installer
         private bool PrepareInstance(XElement attachedXElement,
             XmlVariableLookup xmlVariableLookup)
         {
+            _currInstance = null;
             _currentAsm = Assembly.Load(xmlVariableLookup.ResolveVariable(_libName));
             if (_currentAsm == null)
             {

@@ -78,13 +78,12 @@ namespace Installer
                 }
             }
 
-            // On Remove the old pair is written back again rather than deleted, so the XML
-            // attribute keeps its value.
+            // On Remove the XML attribute is deleted as well.
             if (e.Action == NotifyCollectionChangedAction.Remove && e.OldItems != null)
             {
                 foreach (var oldItem in e.OldItems.Cast<KeyValuePair<string, string>>())
                 {
-                    UpdateGlobalVariable(oldItem.Key, oldItem.Value);
+                    GetGlobalLookupDictionary().Attribute(oldItem.Key)?.Remove();
                 }
             }
         }

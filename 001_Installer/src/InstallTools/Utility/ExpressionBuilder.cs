@@ -21,9 +21,9 @@ namespace InstallTools.Utility
 
         public static bool IsExpression(XElement element)
         {
-            // Only the first child element is checked. An element with no children makes First
-            // throw InvalidOperationException.
-            return element != null && // element should not be null
+            // Only the first child element is checked; an element with no children is no
+            // expression.
+            return element != null && element.HasElements && // element should not be null
                     element.Elements().First().Name.LocalName.Equals("conditions", StringComparison.InvariantCultureIgnoreCase);
         }
         public Expression CreateFromXElement(XElement element)

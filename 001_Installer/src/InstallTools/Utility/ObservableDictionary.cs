@@ -20,7 +20,7 @@ namespace InstallTools.Utility
         /// <summary>
         /// Every constructor builds a fresh Dictionary, so a dictionary passed in is copied and
         /// later changes to it are not seen here. Keys and Values hand out the inner dictionary's
-        /// live collections. Changes made through Add, Remove and the indexer setter raise
+        /// live collections. Changes made through Add, Remove, Clear and the indexer setter raise
         /// CollectionChanged first and PropertyChanged after.
         /// </summary>
         private IDictionary<TKey, TValue> _dictionary;
@@ -177,8 +177,11 @@ namespace InstallTools.Utility
         /// <summary>
         /// Removes all items from the dictionary.
         /// </summary>
-        public void Clear() =>
+        public void Clear()
+        {
             _dictionary.Clear();
+            NotifyCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
+        }
 
         /// <summary>
         /// Determines whether the dictionary contains the specified key and value.
@@ -326,9 +329,10 @@ namespace InstallTools.Utility
                 // Keys changes only when an entry is added or removed. A Replace keeps the key
                 // set, so only Values is announced for it. For example, adding ("a", 1) raises
                 // CollectionChanged Add with that pair, then PropertyChanged "Keys", then
-                // "Values".
+                // "Values". A Reset from Clear announces both.
                 case NotifyCollectionChangedAction.Add:
                 case NotifyCollectionChangedAction.Remove:
+                case NotifyCollectionChangedAction.Reset:
                     NotifyPropertyChanged("Keys");
                     break;
             }
@@ -337,6 +341,7 @@ namespace InstallTools.Utility
                 case NotifyCollectionChangedAction.Add:
                 case NotifyCollectionChangedAction.Remove:
                 case NotifyCollectionChangedAction.Replace:
+                case NotifyCollectionChangedAction.Reset:
                     NotifyPropertyChanged("Values");
                     break;
             }

@@ -54,11 +54,11 @@ namespace InstallTools.Utility
       try
       {
         Guid parsedGuid;
-        // A value that parses as a Guid is wrapped in braces. Anything else is used as the subkey
-        // name unchanged.
+        // A value that parses as a Guid is wrapped in braces, once. Anything else is used as the
+        // subkey name unchanged.
         if (Guid.TryParse(productGuid, out parsedGuid))
         {
-          productGuid = "{" + productGuid + "}";
+          productGuid = "{" + productGuid.Trim('{', '}') + "}";
         }
         // Passing false makes a missing key no error. Other failures are logged as warnings and
         // not rethrown.

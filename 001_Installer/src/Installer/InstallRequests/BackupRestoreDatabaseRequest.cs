@@ -96,11 +96,13 @@ namespace Installer.InstallRequests
         #region Restore database file to database
         private  bool RestoreDatabase(string dbName, string backupFile, string logicalDataFileName, string physicalDataFileName, string logicalLogFileName, string physicalLogFileName, string connectionString, int sqlTimeout)
         {
+            SqlConnection singleUserConnection = null;
             try
             {
 
                 BackupDeviceItem restore_device = new BackupDeviceItem(backupFile,DeviceType.File);
-                Server svr = new Server(new ServerConnection(SetSingleUser(dbName, true , connectionString)));
+                singleUserConnection = SetSingleUser(dbName, true , connectionString);
+                Server svr = new Server(new ServerConnection(singleUserConnection));
                 svr.ConnectionContext.StatementTimeout = sqlTimeout; 
 
                 Restore res = new Restore();
@@ -139,6 +141,10 @@ namespace Installer.InstallRequests
                 GlobalLog.LogError(ex, "BackupRestoreDatabaseRequest.RestoreDatabase encountered a problem");
                 return false;
             }
+            finally
+            {
+                singleUserConnection?.Dispose();
+            }
             return true;
         }
         #endregion
@@ -146,6 +152,7 @@ namespace Installer.InstallRequests
         #region Backup database in file
         private bool BackupDatabase(string dbName, string destinationPath, string connectionString, int sqlTimeout)
         {
+            ServerConnection svrConnection = null;
             try
             {
                 if (File.Exists(destinationPath))
@@ -154,7 +161,7 @@ namespace Installer.InstallRequests
                     return true; 
                 }
 
-                ServerConnection svrConnection = new ServerConnection(new SqlConnection(connectionString));
+                svrConnection = new ServerConnection(new SqlConnection(connectionString));
                 Server svr = new Server(svrConnection);
                 svr.ConnectionContext.StatementTimeout = sqlTimeout;
 
@@ -174,12 +181,15 @@ namespace Installer.InstallRequests
                 bkp.Complete += Backup_Complete;
 
                 bkp.SqlBackup(svr);
-                svrConnection.Disconnect();
             }
             catch (Exception ex)
             {
                 GlobalLog.LogError(ex, "BackupRestoreDatabaseRequest.BackupDatabase encountered a problem");                
                 return false;
+            }
+            finally
+            {
+                svrConnection?.Disconnect();
             }
             return true;
         }
@@ -192,9 +202,19 @@ namespace Installer.InstallRequests
             string quotedDbName = "[" + (dbName ?? string.Empty).Replace("]", "]]") + "]";
             string lcCmd = singleUser == true ? SingleUserCmd.Replace("db-name", quotedDbName) : MultiUserCmd.Replace("db-name", quotedDbName);
             SqlConnection connection = new SqlConnection(connectionString);
-            SqlCommand command = new SqlCommand(lcCmd, connection);            
-            command.Connection.Open();
-            command.ExecuteNonQuery();
+            using (SqlCommand command = new SqlCommand(lcCmd, connection))
+            {
+                try
+                {
+                    command.Connection.Open();
+                    command.ExecuteNonQuery();
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
+                }
+            }
             return connection;
         }
 
@@ -203,7 +223,7 @@ namespace Installer.InstallRequests
         #region Call back event handlers
         void Backup_Complete(object sender, ServerMessageEventArgs e)
         {
-            UpdateMessageText(e + "% " + LocalizationString.GetGeneralString("Completed"));
+            UpdateMessageText(100 + "% " + LocalizationString.GetGeneralString("Completed"));
         }
         void Backup_PercentComplete(object sender, PercentCompleteEventArgs e)
         {
@@ -211,7 +231,7 @@ namespace Installer.InstallRequests
         }
         void Restore_Complete(object sender, ServerMessageEventArgs e)
         {
-            UpdateMessageText(e + "% " + LocalizationString.GetGeneralString("Completed"));
+            UpdateMessageText(100 + "% " + LocalizationString.GetGeneralString("Completed"));
         }
         void Restore_PercentComplete(object sender, PercentCompleteEventArgs e)
         {

@@ -98,10 +98,13 @@ namespace Installer.InstallRequests
                     {
                         // Only a 404 status reads as missing; the cast yields null when the
                         // failure carried no HTTP response, and that lands in the outer catch,
-                        // which logs and returns false.
-                        if (((HttpWebResponse)ex.Response).StatusCode.ToString() == Notfound)
+                        // which logs and returns false. The error response is closed as well.
+                        using (ex.Response)
                         {
-                            return false;
+                            if (((HttpWebResponse)ex.Response).StatusCode.ToString() == Notfound)
+                            {
+                                return false;
+                            }
                         }
                     }
                 }

@@ -44,6 +44,10 @@ namespace Installer.InstallRequests
         /// reset to false before each batch starts.
         /// </summary>
         private bool opComplete;
+        /// <summary>
+        /// Set by HandleCallback when a batch fails; the polling loop then ends the script.
+        /// </summary>
+        private bool opFailed;
         private SqlConnection conn;
 
         public ConfigureDBUpgradeRequest(XElement xmlRequest, XElement clientRequest, int sequenceId)
@@ -222,6 +226,7 @@ namespace Installer.InstallRequests
                         command = new SqlCommand(statement, conn);
                         command.CommandTimeout = sqlTimeout;
                         opComplete = false;
+                        opFailed = false;
                         // The batch runs on its own while this thread polls; the polling queries
                         // go through configureSql, not through this connection.
                         command.BeginExecuteNonQuery(new AsyncCallback(HandleCallback), command);
@@ -230,8 +235,7 @@ namespace Installer.InstallRequests
                         long destRowCount = 0L;
                         long lastDestRowCount = 0L;
                         // The loop waits until HandleCallback sets opComplete, whether the batch
-                        // succeeded or failed, so a failed batch does not stop the next one from
-                        // running.
+                        // succeeded or failed; a failed batch then ends the script below.
                         while (!opComplete)
                         {
                             Thread.Sleep(updateInterval);
@@ -292,6 +296,10 @@ namespace Installer.InstallRequests
                                 }
                             }
                         }
+                        if (opFailed)
+                        {
+                            return false;
+                        }
                     }
 
                     // Cancellation is only checked between batches; a batch already started is
@@ -331,6 +339,7 @@ namespace Installer.InstallRequests
             catch (Exception ex)
             {
                 GlobalLog.LogError(ex, "ConfigureDBUpgradeRequest.HandleCallback encountered a problem.");
+                opFailed = true;
             }
             finally
             {

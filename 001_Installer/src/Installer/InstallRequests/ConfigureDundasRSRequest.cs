@@ -202,13 +202,14 @@ namespace Installer.InstallRequests
                             file = file.Insert(pos, str1);
                             try
                             {
-                                // A failed save is only logged; the step still reports success at
-                                // the end.
+                                // A failed save fails the step.
                                 File.WriteAllText(fileToModify, file);
                             }
                             catch
                             {
                                 GlobalLog.Log(this, GlobalLog.LogLevel.Error, String.Format("Modify Dundas config file. Cannot save this file {0}", fileToModify), null);
+                                SetReturnElementFail(String.Format("Modify Dundas config file. Cannot save this file {0}", fileToModify), null);
+                                return;
                             }
                         }
                         else
@@ -222,6 +223,7 @@ namespace Installer.InstallRequests
                     // rssrvpolicy.config is read again before each of its three edits so each edit
                     // builds on the file as saved by the one before.
                     file = CommonClass.TryReadFile(fileToModify);
+                    string policyBeforeEdits = file;
                     {
                         string str0 = @"Zone=""MyComputer"" />";
                         string str1 = "\r\n\t\t\t\t\t<CodeGroup class=\"UnionCodeGroup\" version=\"1\" PermissionSetName=\"FullTrust\" Name=\"DundasChartControl\" Description=\"This code group grants FullTrust to DundasChartControl assemblies.\">";
@@ -239,6 +241,8 @@ namespace Installer.InstallRequests
                             catch
                             {
                                 GlobalLog.Log(this, GlobalLog.LogLevel.Error, String.Format("Modify Dundas config file. Cannot save this file {0}", fileToModify), null);
+                                SetReturnElementFail(String.Format("Modify Dundas config file. Cannot save this file {0}", fileToModify), null);
+                                return;
                             }
                         }
                         else
@@ -252,8 +256,8 @@ namespace Installer.InstallRequests
                     {
                         string str0 = @"<CodeGroup class=""UnionCodeGroup"" version=""1"" PermissionSetName=""FullTrust"" Name=""DundasChartControl"" Description=""This code group grants FullTrust to DundasChartControl assemblies."">";
                         string str1 = "\r\n\t\t\t\t\t\t<IMembershipCondition class=\"StrongNameMembershipCondition\" version=\"1\" PublicKeyBlob=\"0024000004800000940000000602000000240000525341310004000001000100d16006505277d0860ce7d429331480cb3b9711481cd51213259cf3b106e30156f5ef48262e0154e862fa05374e6c7";
-                        // This edit finds the code group opened by the previous edit, so if that
-                        // edit did not save, this and the next edit find nothing and only log.
+                        // This edit finds the code group opened by the previous edit, which has
+                        // been saved, since a failed save ends the step.
                         int pos = file.IndexOf(str0);
                         if (pos != -1)
                         {
@@ -265,6 +269,11 @@ namespace Installer.InstallRequests
                             catch
                             {
                                 GlobalLog.Log(this, GlobalLog.LogLevel.Error, String.Format("Modify Dundas config file. Cannot save this file {0}", fileToModify), null);
+                                // The policy goes back to its text before the first edit, so no
+                                // half-written code group is left in it.
+                                File.WriteAllText(fileToModify, policyBeforeEdits);
+                                SetReturnElementFail(String.Format("Modify Dundas config file. Cannot save this file {0}", fileToModify), null);
+                                return;
                             }
                         }
                         else
@@ -291,6 +300,11 @@ namespace Installer.InstallRequests
                             catch
                             {
                                 GlobalLog.Log(this, GlobalLog.LogLevel.Error, String.Format("Modify Dundas config file. Cannot save this file {0}", fileToModify), null);
+                                // The policy goes back to its text before the first edit, so no
+                                // half-written code group is left in it.
+                                File.WriteAllText(fileToModify, policyBeforeEdits);
+                                SetReturnElementFail(String.Format("Modify Dundas config file. Cannot save this file {0}", fileToModify), null);
+                                return;
                             }
                         }
                         else

@@ -114,8 +114,10 @@ namespace Installer.InstallRequests
                                 try
                                 {
                                     // invoke msiexec to uninstall the msi
-                                    var procMsiExec = Process.Start("Msiexec.exe", "/X {" + guid + "} /qn");
-                                    procMsiExec.WaitForExit();
+                                    using (var procMsiExec = Process.Start("Msiexec.exe", "/X {" + guid + "} /qn"))
+                                    {
+                                        procMsiExec.WaitForExit();
+                                    }
                                 }
                                 catch (Exception ex)
                                 {

@@ -60,7 +60,7 @@ namespace Installer.InstallRequests
             XElement xInstallGlobal = ClientRequestElement.Element("InstallGlobal");
             if (xInstallGlobal != null)
             {
-                uninstallAction = xInstallGlobal.Attribute("globalAction").Value;
+                uninstallAction = (string)xInstallGlobal.Attribute("globalAction") ?? string.Empty;
             }
             
             SetEventHandler();
@@ -284,8 +284,9 @@ namespace Installer.InstallRequests
                     #endregion
 
                     string msiCommand = string.Empty;
-                    // If building the command line fails, the error is logged and the package is
-                    // still installed with an empty property string.
+                    // If building the command line fails, the error is logged and the job stops
+                    // there as after a failed install, so the package is not installed without its
+                    // properties.
                     try
                     {
                         //expand some environment variable
@@ -296,6 +297,8 @@ namespace Installer.InstallRequests
                         GlobalLog.Log(this, GlobalLog.LogLevel.Error,
                             string.Format("Exception found in GetCommandLine(xMsiFile), the Exception is {0}, attached xMsiFile", e),
                             xMsiFile);
+                        jobSuccess = false;
+                        break;
                     }
 
                     // 9.9: using a parameter from MSI 3.0, not used in 8.1 
@@ -326,7 +329,7 @@ namespace Installer.InstallRequests
 
                 // Registers for uninstall when at least one package installed successfully, or
                 // when the global action is "modify". A missing globalAction attribute on
-                // InstallGlobal throws earlier and fails the job.
+                // InstallGlobal reads as no action.
                 if ((doConfigUninstallInformation == true) || (uninstallAction.ToLowerInvariant() == "modify"))
                 {
                     //at least one successful MSI install, we need to configure uninstall key or reg key
@@ -491,7 +494,7 @@ namespace Installer.InstallRequests
                   //create modify key when it's full version
                   string modifyPath = String.Format(@"""{0}\{1}""", UninstallrDirName + uninstFolder, "Setup.exe");
                     
-                string InstallData = string.Format(@"{0}{1}{2}", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day);
+                string InstallData = string.Format(@"{0}{1:00}{2:00}", DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day);
 
                 RegistryKey UninstHandle = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(MainRegKey);
                 if (UninstHandle == null)
@@ -500,7 +503,7 @@ namespace Installer.InstallRequests
                 }
 
                 UninstHandle.SetValue("DisplayVersion", installDisplayVersion);
-                UninstHandle.SetValue("InstallData", InstallData);
+                UninstHandle.SetValue("InstallDate", InstallData);
                 UninstHandle.SetValue("InstallLocation", UninstallrDirName);
                 UninstHandle.SetValue("DisplayIcon", UninstallrDirName + uninstFolder + "\\" + "Uninst.ico");
                 // The entry offers no repair. NoModify is 0 only when Setup.exe is copied into the
@@ -530,6 +533,7 @@ namespace Installer.InstallRequests
                     UninstHandle.SetValue("ModifyPath", ModifyString);
                     UninstHandle.SetValue("NoModify", 1);
                 }
+                UninstHandle.Close();
                 UninstRegKeyConfigured = true;                   
             }
 

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Installer.InstallerUtil
 {
@@ -31,9 +32,7 @@ namespace Installer.InstallerUtil
             bool isValueGreater = false;
             if (AreStringsComparable(SourceComparisonValue, TargetComparisonValue))
             {
-                double sourceComparitorAsDouble = CastStringToDouble(SourceComparisonValue);
-                double targetComparitorAsDouble = CastStringToDouble(TargetComparisonValue);
-                isValueGreater = IsGreater(sourceComparitorAsDouble, targetComparitorAsDouble);
+                isValueGreater = IsGreater(CompareVersionParts(SourceComparisonValue, TargetComparisonValue), 0);
             }
             return isValueGreater;
         }
@@ -44,9 +43,7 @@ namespace Installer.InstallerUtil
             bool isValueGreaterOrEqual = false;
             if (AreStringsComparable(SourceComparisonValue, TargetComparisonValue))
             {
-                double sourceComparitorAsDouble = CastStringToDouble(SourceComparisonValue);
-                double targetComparitorAsDouble = CastStringToDouble(TargetComparisonValue);
-                isValueGreaterOrEqual = IsGreaterOrEqual(sourceComparitorAsDouble, targetComparitorAsDouble);
+                isValueGreaterOrEqual = IsGreaterOrEqual(CompareVersionParts(SourceComparisonValue, TargetComparisonValue), 0);
             }
             return isValueGreaterOrEqual;
         }
@@ -89,9 +86,7 @@ namespace Installer.InstallerUtil
         private bool IsDisplayVersionGreaterThanCurrent(string UninstRegPath, string currentDisplayVersion)
         {
             string priorDisplayVersion = GetValueFromHKEYLocalMachine(UninstRegPath, "DisplayVersion");
-            double priorDisplayVersionAsDouble = CastStringToDouble(priorDisplayVersion);
-            double currentDisplayVersionAsDouble = CastStringToDouble(currentDisplayVersion);
-            bool priorDisplayVersionGreater = IsGreaterOrEqual(priorDisplayVersionAsDouble, currentDisplayVersionAsDouble); 
+            bool priorDisplayVersionGreater = IsGreaterOrEqual(CompareVersionParts(priorDisplayVersion, currentDisplayVersion), 0);
             return priorDisplayVersionGreater;
         }
         private bool IsPriorInstallComplete(string UninstRegPath)
@@ -119,6 +114,22 @@ namespace Installer.InstallerUtil
             return registryValue;
         }
 
+        // Compares the dot-separated parts one by one as numbers, so 1.10.0 is above 1.9.0; a
+        // missing part counts as 0. Returns 1, 0 or -1.
+        private int CompareVersionParts(string firstVersion, string secondVersion)
+        {
+            string[] firstParts = (firstVersion ?? string.Empty).Split('.');
+            string[] secondParts = (secondVersion ?? string.Empty).Split('.');
+            for (int i = 0; i < firstParts.Length || i < secondParts.Length; i++)
+            {
+                double firstPart = i < firstParts.Length ? CastStringToDouble(firstParts[i]) : 0;
+                double secondPart = i < secondParts.Length ? CastStringToDouble(secondParts[i]) : 0;
+                if (firstPart != secondPart)
+                    return IsGreater(firstPart, secondPart) ? 1 : -1;
+            }
+            return 0;
+        }
+
         private double CastStringToDouble(string valueToCast)
         {
             double doubleProductVersionString = 0;
@@ -126,7 +137,9 @@ namespace Installer.InstallerUtil
             {
                 if (!string.IsNullOrEmpty(valueToCast))
                 {
-                    doubleProductVersionString = double.Parse(RemoveInvalidDotsFromString(valueToCast), CultureInfo.InvariantCulture);
+                    // Only the leading digits of a part count, so the "-beta" of "0-beta" is
+                    // ignored.
+                    doubleProductVersionString = double.Parse(Regex.Match(valueToCast, @"^\s*\d+").Value, CultureInfo.InvariantCulture);
                 }
                 else
                     doubleProductVersionString = 0;
@@ -139,22 +152,6 @@ namespace Installer.InstallerUtil
             return doubleProductVersionString;
         }
 
-        // Removes all '.' characters except the one after the first item,
-        // so that only one '.' remains.
-        // For example, 1.2.3.4 will return 1.234 and
-        // 1.2.3.4-alpha1234 will return 1.234-alpha1234
-        private string RemoveInvalidDotsFromString(string stringToClean)
-        {
-            string cleanedValue = string.Empty;
-            string[] dotsString = stringToClean.Split('.');
-            bool firstItem = true;
-            foreach (string itemInList in dotsString)
-            {
-                cleanedValue += firstItem ? string.Format("{0}.", itemInList) : itemInList;
-                firstItem = false;
-            }
-            return cleanedValue;
-        }
         private bool IsGreater(double sourceComparisonValue, double targetComparisonValue)
         {
             if (sourceComparisonValue <= targetComparisonValue)

@@ -490,13 +490,18 @@ namespace Installer.InstallerUtil
             if (xLog.Attribute("Level").Value == "Msi" && !IsLogMsi)
                 return;
 
-            xInstLog.Add(xLog);
-            // The masking works on a copy, so xInstLog keeps the unmasked entry while only
-            // xInstLogStripped gets the masked one and is written to disk.
-            XElement strippedMsg = new XElement(xLog);
-            StripSensitiveContent(strippedMsg);
-            MaskRegisteredStrings(strippedMsg);
-            xInstLogStripped.Add(strippedMsg);
+            // The documents change under the same lock as the file write below, so an entry
+            // logged on another thread never changes them while they are written.
+            lock (typeof(GlobalLog))
+            {
+                xInstLog.Add(xLog);
+                // The masking works on a copy, so xInstLog keeps the unmasked entry while only
+                // xInstLogStripped gets the masked one and is written to disk.
+                XElement strippedMsg = new XElement(xLog);
+                StripSensitiveContent(strippedMsg);
+                MaskRegisteredStrings(strippedMsg);
+                xInstLogStripped.Add(strippedMsg);
+            }
 
             LogEventHandler handler = logEventHandler;
             if (handler != null)

@@ -246,13 +246,11 @@ namespace Installer.Msi{
 
         /// <summary>
         /// Keeping the callback delegate in a field stops it from being garbage-collected while
-        /// Windows Installer can still call it. Each construction also replaces the shared static
-        /// wait handle.
+        /// Windows Installer can still call it.
         /// </summary>
         public MsiLauncher()
         {
             this.msiUiHandler = new MsiInstallUIHandler(_OnExternalUI);
-            autoResetEvent = new AutoResetEvent(false);
         }
 
         /// <summary>
@@ -279,6 +277,7 @@ namespace Installer.Msi{
             MsiInstallUILevel oldUILevel = MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None | MsiInstallUILevel.SourceResOnly, ref prev); //Disable MSI intrinsic UI
 
             MsiInstallUIHandler prevCallBack = null;
+            bool externalUISet = false;
             try
             {
                 // Returning here still runs the finally block, so InstallCompletedEvent fires for
@@ -301,6 +300,7 @@ namespace Installer.Msi{
                 // Context 706 must match magicNumber, or the callback answers -1 to every message.
                 // The previous handler is kept so it can be restored afterwards.
                 prevCallBack = MsiInterop.MsiSetExternalUI(msiInstallUiHandler, MsiInstallLogMode.ExternalUI, (IntPtr)706);
+                externalUISet = true;
                 MsiLauncher.MessageReceived(msiLauncherHandle, new EventMessageArgs() { content = "Before MsiInstallProduct" });
                 // Blocks until the install ends. The callback below runs in the meantime.
                 args.err = MsiInterop.MsiInstallProduct(msiFileName, param);
@@ -326,9 +326,9 @@ namespace Installer.Msi{
             }
             finally
             {
-                // Restores the previous external handler and the UI level before raising
-                // InstallCompletedEvent.
-                if (prevCallBack != null)
+                // Restores the previous external handler, none included, and the UI level before
+                // raising InstallCompletedEvent.
+                if (externalUISet)
                 {
                     MsiInterop.MsiSetExternalUI(prevCallBack, MsiInstallLogMode.None, System.IntPtr.Zero);
                 }
@@ -428,9 +428,8 @@ namespace Installer.Msi{
                             // Passes on the text after the first '.' and the space that follows
                             // it. For example, "Action 10:00:00: InstallFiles. Copying new files"
                             // gives "Copying new files". Without a '.', only the first character
-                            // is dropped. A message ending in '.' throws here, and the outer catch
-                            // answers 0.
-                            actionStartEvent(this, new EventMessageArgs() { content = message.Substring(message.IndexOf(".") + 2) });
+                            // is dropped. A message ending in '.' gives an empty text.
+                            actionStartEvent(this, new EventMessageArgs() { content = message.Substring(Math.Min(message.IndexOf(".") + 2, message.Length)) });
                             progressBarReset = true;
                             break;
                         }
@@ -808,9 +807,9 @@ namespace Installer.Msi{
             cancelClicked = true;
         }
         /// <summary>
-        /// Shared by all instances and replaced by each constructor, so UserClickButtonInMessageBox
-        /// sets the one created last.
+        /// Shared by all instances and created once, so UserClickButtonInMessageBox releases the
+        /// install that waits, whichever launcher started it.
         /// </summary>
-        public static AutoResetEvent autoResetEvent;
+        public static AutoResetEvent autoResetEvent = new AutoResetEvent(false);
     }
 }

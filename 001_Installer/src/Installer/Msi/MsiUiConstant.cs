@@ -40,7 +40,8 @@ namespace Installer.Msi {
         Direct,
         Create,
         CreateDirect,
-        PatchFile = 8
+        // MsiOpenDatabaseA and MsiOpenDatabaseW both take 32 for a patch file.
+        PatchFile = 32
     }
 
     internal enum MsiColInfoType
