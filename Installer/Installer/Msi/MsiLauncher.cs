@@ -297,9 +297,9 @@ namespace Installer.Msi{
                 {
                     GlobalLog.LogError("MSILauncher was passed an empty paramater string while installing {0}", new object[]{msiFileName});
                 }
-                // Context 706 must match magicNumber, or the callback answers -1 to every message.
+                // The context must match magicNumber, or the callback answers -1 to every message.
                 // The previous handler is kept so it can be restored afterwards.
-                prevCallBack = MsiInterop.MsiSetExternalUI(msiInstallUiHandler, MsiInstallLogMode.ExternalUI, (IntPtr)706);
+                prevCallBack = MsiInterop.MsiSetExternalUI(msiInstallUiHandler, MsiInstallLogMode.ExternalUI, (IntPtr)magicNumber);
                 externalUISet = true;
                 MsiLauncher.MessageReceived(msiLauncherHandle, new EventMessageArgs() { content = "Before MsiInstallProduct" });
                 // Blocks until the install ends. The callback below runs in the meantime.
@@ -418,7 +418,7 @@ namespace Installer.Msi{
                             // without raising actionEvent.
                             if (iProgressTotal == 0)
                             {
-                                return 1;
+                                return (int)MsiMessageBoxEventArgs.MessageBoxResult.OK;
                             }
                             actionEvent(this, new EventMessageArgs() { content = message });
                             break;
@@ -533,7 +533,7 @@ namespace Installer.Msi{
                             if (arrayResult == null || arrayResult[0] == null)
                             {
                                 ProgressDotEvent(this, null);
-                                return cancelClicked ? 2 : 0;
+                                return cancelClicked ? (int)MsiMessageBoxEventArgs.MessageBoxResult.Cancel : 0;
                             }
                             // The first field selects the progress subtype.
                             switch (arrayResult[0][0])
@@ -710,7 +710,7 @@ namespace Installer.Msi{
                             // progress messages.
                             if (cancelClicked == true)
                             {
-                                return 2;
+                                return (int)MsiMessageBoxEventArgs.MessageBoxResult.Cancel;
                             }
                             return 0;
 
