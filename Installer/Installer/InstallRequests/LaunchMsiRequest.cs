@@ -66,7 +66,7 @@ namespace Installer.InstallRequests
             SetEventHandler();
             try
             {
-                Installer.Msi.MsiLauncher hre = new Msi.MsiLauncher();
+                Installer.Msi.MsiLauncher msiLauncher = new Msi.MsiLauncher();
 
                 IEnumerable<XElement> listof_xMsiFile = RequestElement.Elements("MsiFile");
                 if (listof_xMsiFile.Count() < 1)
@@ -309,7 +309,7 @@ namespace Installer.InstallRequests
                     GlobalLog.Log(GlobalLog.LogLevel.Fine, "MsiFullPath is " + msiFullPath + ", MsiCommand is " + msiCommand);
 
                     
-                    hre.DoInstallAsync(msiFullPath, msiCommand);
+                    msiLauncher.DoInstallAsync(msiFullPath, msiCommand);
                     // Blocks until InstallCompletedEventHandler sets the auto-reset handle, so the
                     // packages install strictly one after another and IsInstallSuccess holds the
                     // result of this package when it is read below.
