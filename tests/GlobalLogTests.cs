@@ -32,8 +32,8 @@ namespace Installer.Tests
             try
             {
                 GlobalLog.SetLogOptionBySetupXml(new XElement("Log", new XElement("Switch", new XElement("Debug", "Off"))));
-                GlobalLog.Log(GlobalLog.LogLevel.Debug, "debug entry while off", (XElement)null);
-                GlobalLog.Log(GlobalLog.LogLevel.Info, "info entry while debug off", (XElement)null);
+                GlobalLog.Log(GlobalLog.LogLevel.Debug, "debug entry while off", null);
+                GlobalLog.Log(GlobalLog.LogLevel.Info, "info entry while debug off", null);
             }
             finally
             {

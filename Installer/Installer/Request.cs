@@ -376,7 +376,7 @@ namespace Installer
             {
                 GlobalLog.Log(this, GlobalLog.LogLevel.Error,
                     string.Format("brokerElement is null. Cannot find GlobalProperty {0} from brokerElement. Return DefaultValue {1}",
-                        propertyName, defaultValue), (XElement)null);
+                        propertyName, defaultValue), null);
                 return defaultValue;
             }
             var installGlobal = ClientRequestElement.Element("InstallGlobal");

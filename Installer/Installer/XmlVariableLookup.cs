@@ -57,7 +57,7 @@ namespace Installer
             // the variables.
             var globalPropertiesElement = requestElement.Element(GlobalPropertiesElement) ?? requestElement;
             return globalPropertiesElement.Attributes().ToDictionary(att => att.Name.LocalName,
-                                                                     att => (string) att.Value);
+                                                                     att => att.Value);
         }
 
         public XmlVariableLookup(XElement brokerRequestElement)

@@ -153,8 +153,7 @@ namespace Installer.InstallRequests
                 }
 
                 // 2. Clean up Restart manager registry keys
-                var keyLoggingName = @restartManagerLocationToDelete;
-                using (RegistryKey restartLoggingKey = Registry.LocalMachine.OpenSubKey(keyLoggingName, true))
+                using (RegistryKey restartLoggingKey = Registry.LocalMachine.OpenSubKey(restartManagerLocationToDelete, true))
                 {
                     if (restartLoggingKey != null)
                     {
@@ -169,8 +168,7 @@ namespace Installer.InstallRequests
                 }
 
                 // 3. Disable Restart manager log
-                var keyDisableRestartName = @restartManagerLocationToDelete;
-                using (RegistryKey restartDisableRestartKey = Registry.LocalMachine.OpenSubKey(keyDisableRestartName, true))
+                using (RegistryKey restartDisableRestartKey = Registry.LocalMachine.OpenSubKey(restartManagerLocationToDelete, true))
                 {
                     if (restartDisableRestartKey != null)
                     {

@@ -86,7 +86,7 @@ namespace Installer.InstallRequests {
                                 XmlNamespaceManager namespaceMgr = new XmlNamespaceManager(new NameTable());
                                 // Missing a root element throws here, which fails only this
                                 // operation.
-                                XNamespace defaultXNamespace = document.Root.GetDefaultNamespace(); ;
+                                XNamespace defaultXNamespace = document.Root.GetDefaultNamespace();
                                 namespaceMgr.AddNamespace(DefaultNamespacePrefix, defaultXNamespace.NamespaceName);
                                 // XPath has no syntax for a default namespace, so unprefixed names
                                 // in the expression get the "default" prefix and map to the root's

@@ -124,7 +124,7 @@ namespace Installer.InstallerUtil
             {
                 if (null != logFileName_Priv)
                     return logFileName_Priv;
-                DateTimeOffset datatimeOffset = (DateTimeOffset)DateTime.Now;
+                DateTimeOffset datatimeOffset = DateTime.Now;
                 // The name is fixed on the first read, so a LogFileTemplate from setup.xml only
                 // takes effect if it is applied before the first entry is written. Example:
                 // template "InstLog_" at 9:05:03 on 2012-3-7 gives "InstLog__2012-3-7_9'5'3.xml"
@@ -202,24 +202,24 @@ namespace Installer.InstallerUtil
 
         public static void Log(LogLevel level, string msg)
         {
-            Log(level, msg, (XElement)null);
+            Log(level, msg, null);
         }
 
         // The first argument stands apart so that Log(level, msg, null) keeps binding to the
         // XElement overload.
         public static void Log(LogLevel level, string format, object arg0, params object[] args)
         {
-            Log(level, string.Format(format, new[] { arg0 }.Concat(args).ToArray()), (XElement)null);
+            Log(level, string.Format(format, new[] { arg0 }.Concat(args).ToArray()), null);
         }
 
         public static void Log(LogLevel level, Exception e, string format, params object[] args)
         {
-            Log(level, FormatMessage(format, args) + Environment.NewLine + e, (XElement)null);
+            Log(level, FormatMessage(format, args) + Environment.NewLine + e, null);
         }
 
         public static void LogError(string format, params object[] args)
         {
-            Log(LogLevel.Error, FormatMessage(format, args), (XElement)null);
+            Log(LogLevel.Error, FormatMessage(format, args), null);
         }
 
         public static void LogError(Exception e, string format, params object[] args)
@@ -234,7 +234,7 @@ namespace Installer.InstallerUtil
 
         public static void Log(Object caller, LogLevel level, string msg)
         {
-            Log(caller, level, msg, (XElement)null);
+            Log(caller, level, msg, null);
         }
 
         // Text without arguments is not formatted, so braces in it are kept as they are.
