@@ -192,14 +192,14 @@ namespace Installer.InstallRequests
                 if (file.IndexOf("Dundas") == -1)
                 {
                     {
-                        string str0 = "</Extensions>";
-                        string str1 = "    <ReportItems>\r\n        <ReportItem Name=\"DundasChartControl\" Type=\"Dundas.ReportingServices.DundasChart,DundasRSChart\" />\r\n    </ReportItems>";
-                        int pos = file.IndexOf(str0);
+                        string stringToFind = "</Extensions>";
+                        string stringToInsert = "    <ReportItems>\r\n        <ReportItem Name=\"DundasChartControl\" Type=\"Dundas.ReportingServices.DundasChart,DundasRSChart\" />\r\n    </ReportItems>";
+                        int pos = file.IndexOf(stringToFind);
                         if (pos != -1)
                         {
                             // The ReportItems block is inserted just before the first
                             // "</Extensions>", so it ends up as the last child of that element.
-                            file = file.Insert(pos, str1);
+                            file = file.Insert(pos, stringToInsert);
                             try
                             {
                                 // A failed save fails the step.
@@ -214,7 +214,7 @@ namespace Installer.InstallRequests
                         }
                         else
                         {
-                            GlobalLog.Log(this, GlobalLog.LogLevel.Critical, String.Format("Modify Dundas config file. Cannot find this string {0}", str0), null);
+                            GlobalLog.Log(this, GlobalLog.LogLevel.Critical, String.Format("Modify Dundas config file. Cannot find this string {0}", stringToFind), null);
                         }
                     }
 
@@ -225,15 +225,15 @@ namespace Installer.InstallRequests
                     file = CommonClass.TryReadFile(fileToModify);
                     string policyBeforeEdits = file;
                     {
-                        string str0 = @"Zone=""MyComputer"" />";
-                        string str1 = "\r\n\t\t\t\t\t<CodeGroup class=\"UnionCodeGroup\" version=\"1\" PermissionSetName=\"FullTrust\" Name=\"DundasChartControl\" Description=\"This code group grants FullTrust to DundasChartControl assemblies.\">";
-                        int pos = file.IndexOf(str0);
+                        string stringToFind = @"Zone=""MyComputer"" />";
+                        string stringToInsert = "\r\n\t\t\t\t\t<CodeGroup class=\"UnionCodeGroup\" version=\"1\" PermissionSetName=\"FullTrust\" Name=\"DundasChartControl\" Description=\"This code group grants FullTrust to DundasChartControl assemblies.\">";
+                        int pos = file.IndexOf(stringToFind);
                         if (pos != -1)
                         {
                             // Inserted right after the first MyComputer zone condition, opening
                             // the new code group there; the following two edits fill in and close
                             // it.
-                            file = file.Insert(pos + str0.Length, str1);
+                            file = file.Insert(pos + stringToFind.Length, stringToInsert);
                             try
                             {
                                 File.WriteAllText(fileToModify, file);
@@ -247,21 +247,21 @@ namespace Installer.InstallRequests
                         }
                         else
                         {
-                            GlobalLog.Log(this, GlobalLog.LogLevel.Critical, String.Format("Modify Dundas config file. Cannot find this string {0}", str0), null);
+                            GlobalLog.Log(this, GlobalLog.LogLevel.Critical, String.Format("Modify Dundas config file. Cannot find this string {0}", stringToFind), null);
                         }
                     }
 
                     fileToModify = binFolder + @"rssrvpolicy.config";
                     file = CommonClass.TryReadFile(fileToModify);
                     {
-                        string str0 = @"<CodeGroup class=""UnionCodeGroup"" version=""1"" PermissionSetName=""FullTrust"" Name=""DundasChartControl"" Description=""This code group grants FullTrust to DundasChartControl assemblies."">";
-                        string str1 = "\r\n\t\t\t\t\t\t<IMembershipCondition class=\"StrongNameMembershipCondition\" version=\"1\" PublicKeyBlob=\"0024000004800000940000000602000000240000525341310004000001000100d16006505277d0860ce7d429331480cb3b9711481cd51213259cf3b106e30156f5ef48262e0154e862fa05374e6c7";
+                        string stringToFind = @"<CodeGroup class=""UnionCodeGroup"" version=""1"" PermissionSetName=""FullTrust"" Name=""DundasChartControl"" Description=""This code group grants FullTrust to DundasChartControl assemblies."">";
+                        string stringToInsert = "\r\n\t\t\t\t\t\t<IMembershipCondition class=\"StrongNameMembershipCondition\" version=\"1\" PublicKeyBlob=\"0024000004800000940000000602000000240000525341310004000001000100d16006505277d0860ce7d429331480cb3b9711481cd51213259cf3b106e30156f5ef48262e0154e862fa05374e6c7";
                         // This edit finds the code group opened by the previous edit, which has
                         // been saved, since a failed save ends the step.
-                        int pos = file.IndexOf(str0);
+                        int pos = file.IndexOf(stringToFind);
                         if (pos != -1)
                         {
-                            file = file.Insert(pos + str0.Length, str1);
+                            file = file.Insert(pos + stringToFind.Length, stringToInsert);
                             try
                             {
                                 File.WriteAllText(fileToModify, file);
@@ -278,21 +278,21 @@ namespace Installer.InstallRequests
                         }
                         else
                         {
-                            GlobalLog.Log(this, GlobalLog.LogLevel.Critical, String.Format("Modify Dundas config file. Cannot find this string {0}", str0), null);
+                            GlobalLog.Log(this, GlobalLog.LogLevel.Critical, String.Format("Modify Dundas config file. Cannot find this string {0}", stringToFind), null);
                         }
                     }
 
                     fileToModify = binFolder + @"rssrvpolicy.config";
                     file = CommonClass.TryReadFile(fileToModify);
                     {
-                        string str0 = @"<IMembershipCondition class=""StrongNameMembershipCondition"" version=""1"" PublicKeyBlob=""0024000004800000940000000602000000240000525341310004000001000100d16006505277d0860ce7d429331480cb3b9711481cd51213259cf3b106e30156f5ef48262e0154e862fa05374e6c7";
+                        string stringToFind = @"<IMembershipCondition class=""StrongNameMembershipCondition"" version=""1"" PublicKeyBlob=""0024000004800000940000000602000000240000525341310004000001000100d16006505277d0860ce7d429331480cb3b9711481cd51213259cf3b106e30156f5ef48262e0154e862fa05374e6c7";
                         // This completes the key blob started in the previous edit and closes the
                         // code group; the two pieces must be used together in this order.
-                        string str1 = "cef5c4daa95b2272a73e503f0e5077c6b71a24176e67eadbff8e8765742f022e317194571de05d0ac9a4fca62fd355854ebe5a38969a831030018edad7d7405dd23d0710c9faf95acf16a4a14003bada5be\" />\r\n\t\t\t\t\t</CodeGroup>";
-                        int pos = file.IndexOf(str0);
+                        string stringToInsert = "cef5c4daa95b2272a73e503f0e5077c6b71a24176e67eadbff8e8765742f022e317194571de05d0ac9a4fca62fd355854ebe5a38969a831030018edad7d7405dd23d0710c9faf95acf16a4a14003bada5be\" />\r\n\t\t\t\t\t</CodeGroup>";
+                        int pos = file.IndexOf(stringToFind);
                         if (pos != -1)
                         {
-                            file = file.Insert(pos + str0.Length, str1);
+                            file = file.Insert(pos + stringToFind.Length, stringToInsert);
                             try
                             {
                                 File.WriteAllText(fileToModify, file);
@@ -309,7 +309,7 @@ namespace Installer.InstallRequests
                         }
                         else
                         {
-                            GlobalLog.Log(this, GlobalLog.LogLevel.Critical, String.Format("Modify Dundas config file. Cannot find this string {0}", str0), null);
+                            GlobalLog.Log(this, GlobalLog.LogLevel.Critical, String.Format("Modify Dundas config file. Cannot find this string {0}", stringToFind), null);
                         }
                     }
                 }

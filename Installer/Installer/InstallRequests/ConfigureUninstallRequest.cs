@@ -130,9 +130,9 @@ namespace Installer.InstallRequests
                                 RegistryUtility.RemoveMsiUninstallRegistry(guid);
                             }
                         }
-                        catch (Exception ex1)
+                        catch (Exception ex)
                         {
-                            GlobalLog.Log(GlobalLog.LogLevel.Error, "Error parsing {0} as a GUID: {1}", guid, ex1);
+                            GlobalLog.Log(GlobalLog.LogLevel.Error, "Error parsing {0} as a GUID: {1}", guid, ex);
                         }
                     }
                     else
