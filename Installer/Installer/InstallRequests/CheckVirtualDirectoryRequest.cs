@@ -52,12 +52,12 @@ namespace Installer.InstallRequests
 
             // Attribute(...) returns null when the attribute is absent, so a missing one throws
             // here rather than reporting a failure.
-            var virutalDir = ClientRequestElement.Element("InstallGlobal").Attribute("globalEnteredRSVDir").Value;
+            var virtualDir = ClientRequestElement.Element("InstallGlobal").Attribute("globalEnteredRSVDir").Value;
             var server = ClientRequestElement.Element("InstallGlobal").Attribute("globalRSMachineName").Value;
             // An empty entry fails without sending any request.
-            if (virutalDir != string.Empty)
+            if (virtualDir != string.Empty)
             {
-                if (!VirtualDirectoryExists(virutalDir, server))
+                if (!VirtualDirectoryExists(virtualDir, server))
                 {
                     SetReturnElementFail("Report Server directory does not exist. Check "
                                          + "you have entered the correct directory and that Reporting "

@@ -34,7 +34,7 @@ namespace Installer.InstallRequests
         }
 
         [Flags]
-        private enum MsiFastInstalControls
+        private enum MsiFastInstallControls
         {
             NoRestorePoint = 0x0001,
             OnlyFileCosting = 0x0002,
@@ -379,7 +379,7 @@ namespace Installer.InstallRequests
 
             if (commandLine.IndexOf(MSIFASTINSTALL, StringComparison.OrdinalIgnoreCase) < 0)
             {
-                MsiFastInstalControls flags = MsiFastInstalControls.NoRestorePoint | MsiFastInstalControls.ReducedFrequencyOfProgressMessages;
+                MsiFastInstallControls flags = MsiFastInstallControls.NoRestorePoint | MsiFastInstallControls.ReducedFrequencyOfProgressMessages;
                 commandLine += string.Format(" {0}=\"{1}\"", MSIFASTINSTALL, (int)flags);
             }
 
@@ -911,7 +911,7 @@ namespace Installer.InstallRequests
             MsiLauncher.resetProgressBarEvent += new Installer.Msi.MsiLauncher.ResetProgressBarEventHandler(ResetProgressBarEventHandler);
             MsiLauncher.progressReportEvent += new Installer.Msi.MsiLauncher.ProgressReportEventHandler(ProgressReportEventHandler);
             MsiLauncher.ProgressDotEvent += new Installer.Msi.MsiLauncher.ProgressDotEventHandler(ProgressDotEventHandler);
-            MsiLauncher.ProgressBarCompleteEvent += new Installer.Msi.MsiLauncher.ProgressBarCompleteEventHandler(ProgressBarCompleteEventHander);
+            MsiLauncher.ProgressBarCompleteEvent += new Installer.Msi.MsiLauncher.ProgressBarCompleteEventHandler(ProgressBarCompleteEventHandler);
             MsiLauncher.InstallCompletedEvent += new Installer.Msi.MsiLauncher.InstallCompletedEventHandler(InstallCompletedEventHandler);
             MsiLauncher.MsiMessageBoxEvent += new Installer.Msi.MsiLauncher.MsiMessageBoxEventHandler(MsiLauncher_MsiMessageBoxEvent);
             MsiLauncher.InstallInitializeEvent += new Installer.Msi.MsiLauncher.InstallInitializeEventHandler(MsiLauncher_InstallInitializeEvent);
@@ -930,7 +930,7 @@ namespace Installer.InstallRequests
             MsiLauncher.resetProgressBarEvent -= new Installer.Msi.MsiLauncher.ResetProgressBarEventHandler(ResetProgressBarEventHandler);
             MsiLauncher.progressReportEvent -= new Installer.Msi.MsiLauncher.ProgressReportEventHandler(ProgressReportEventHandler);
             MsiLauncher.ProgressDotEvent -= new Installer.Msi.MsiLauncher.ProgressDotEventHandler(ProgressDotEventHandler);
-            MsiLauncher.ProgressBarCompleteEvent -= new Installer.Msi.MsiLauncher.ProgressBarCompleteEventHandler(ProgressBarCompleteEventHander);
+            MsiLauncher.ProgressBarCompleteEvent -= new Installer.Msi.MsiLauncher.ProgressBarCompleteEventHandler(ProgressBarCompleteEventHandler);
             MsiLauncher.InstallCompletedEvent -= new Installer.Msi.MsiLauncher.InstallCompletedEventHandler(InstallCompletedEventHandler);
             MsiLauncher.MsiMessageBoxEvent -= new Installer.Msi.MsiLauncher.MsiMessageBoxEventHandler(MsiLauncher_MsiMessageBoxEvent);
             MsiLauncher.InstallInitializeEvent -= new Installer.Msi.MsiLauncher.InstallInitializeEventHandler(MsiLauncher_InstallInitializeEvent);
@@ -999,7 +999,7 @@ namespace Installer.InstallRequests
         {
         }
 
-        private void ProgressBarCompleteEventHander(object sender, EventArgs args)
+        private void ProgressBarCompleteEventHandler(object sender, EventArgs args)
         {
         }
 

@@ -110,8 +110,8 @@ namespace Installer.InstallRequests {
                                     throw new Exception(string.Format("Operation \"{0}\" not recognized.",op));
                                 }
                             }
-                            catch (Exception exOpertion) {
-                                GlobalLog.Log(this, GlobalLog.LogLevel.Error, string.Format("UpdateXmlDocumentRequest:  Could not update the target xml document: {0}\r\nOperation: {1},  xPath: {2}\r\nMessage: {3}",targetDocumentPath,op,xPath,exOpertion.Message));
+                            catch (Exception exOperation) {
+                                GlobalLog.Log(this, GlobalLog.LogLevel.Error, string.Format("UpdateXmlDocumentRequest:  Could not update the target xml document: {0}\r\nOperation: {1},  xPath: {2}\r\nMessage: {3}",targetDocumentPath,op,xPath,exOperation.Message));
                                 failures = true;
                             }
                         }

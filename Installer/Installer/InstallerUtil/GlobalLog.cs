@@ -46,7 +46,7 @@ namespace Installer.InstallerUtil
         public static bool Error = false;
         private static readonly List<string> stringsToMask = new List<string>();
         // This variable will be reset when UI log is unregisted.
-        private static Dispatcher disPatcher = null;
+        private static Dispatcher dispatcher = null;
 
         private static XElement xInstLog = new XElement("InstLog");
         /// <summary>
@@ -190,14 +190,14 @@ namespace Installer.InstallerUtil
         {
             // "Anonymous" is used as the sender when no caller is given.
             XElement LogReport = GetLogXml("Anonymous", level, msg, attached);
-            FireLogEvent(null, LogReport, disPatcher);
+            FireLogEvent(null, LogReport, dispatcher);
         }
 
         //A simple and reliable loging method that suitable to dump low level message or suspect code
         public static void Log(string senderName, LogLevel level, string msg, XElement attached)
         {
             XElement LogReport = GetLogXml(senderName, level, msg, attached);
-            FireLogEvent(null, LogReport, disPatcher);
+            FireLogEvent(null, LogReport, dispatcher);
         }
 
         public static void Log(LogLevel level, string msg)
@@ -258,7 +258,7 @@ namespace Installer.InstallerUtil
             // This uses the full type name; a null caller throws here.
             String Sender = caller.GetType().ToString();
             XElement LogReport = GetLogXml(Sender, level, msg, attached);
-            FireLogEvent(null, LogReport, disPatcher);
+            FireLogEvent(null, LogReport, dispatcher);
         }
 
         // For Class that implements ILog, use this method can output Class name like "ExecutePackage", instead of "Executor.ExecutePackage"
@@ -270,18 +270,18 @@ namespace Installer.InstallerUtil
                 msg = string.Empty;
             XElement LogAttached = attached == null ? new XElement("Attached") : attached;
             XElement LogReport = GetLogXml(caller.GetClassName(), level, msg, LogAttached);
-            FireLogEvent(null, LogReport, disPatcher);
+            FireLogEvent(null, LogReport, dispatcher);
         }
 
         public static bool StartHandleLogEvent(Dispatcher UiDispatcher, LogEventHandler UiLogEventHandler)
         {
             // Only one UI dispatcher can be registered at a time; a second registration fails
             // until the first one finishes.
-            if (null != disPatcher)
+            if (null != dispatcher)
             {
                 return false;
             }
-            disPatcher = UiDispatcher;
+            dispatcher = UiDispatcher;
             logEventHandler = UiLogEventHandler;
             return true;
         }
@@ -290,13 +290,13 @@ namespace Installer.InstallerUtil
         {
             // Only the dispatcher that registered can unregister, which also clears the event
             // handler.
-            if (disPatcher != UiDispatcher)
+            if (dispatcher != UiDispatcher)
             {
                 return false;
             }
             else
             {
-                disPatcher = null;
+                dispatcher = null;
                 logEventHandler = null;
                 return true;
             }

@@ -11,7 +11,7 @@ namespace Installer.Msi {
 
     }
 
-    internal enum MsiAdvertismentOptions : uint
+    internal enum MsiAdvertisementOptions : uint
     {
         None = 0x00000000,//Reserved for future use
         Instance = 0x00000001
